@@ -1,0 +1,13 @@
+using Ralvelix.RenraTec;
+
+namespace Messages
+{
+    /// <summary>
+    /// Pairs a message with a rootItem value; both fields stay unset until assigned.
+    /// </summary>
+    class MessageContext
+    {
+        public TimerKind rootItem;
+        public SECSMessage message;
+    }
+}

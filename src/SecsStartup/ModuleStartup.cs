@@ -1,0 +1,9 @@
+namespace SecsStartup
+{
+    /// <summary>
+    /// Declares no members, so it holds no state or behavior.
+    /// </summary>
+    class ModuleStartup
+    {
+    }
+}
