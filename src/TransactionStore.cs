@@ -7,13 +7,17 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Linq;
 
-internal class TransactionStore : LicenseProtocol.SecsXmlCodec
+internal class TransactionStore : LicenseProtocol.SECSLibrary
 {
     private readonly Dictionary<string, Ralvelix.RenraTec.SECSTransaction> transactions;
     /// <summary>
     /// Holds the document last loaded, saved or parsed; each of those calls replaces it.
     /// </summary>
     private XDocument document;
+
+    public TransactionStore() : this("", "")
+    {
+    }
 
     public TransactionStore(string s, string t) : base(s, t)
     {

@@ -245,11 +245,11 @@ namespace LicenseFileGuard
             ValueRecord record = new ValueRecord();
             string separator = GetSeparator();
             string[] parts = content.Split(new string[] { separator }, StringSplitOptions.None);
-            record.SetIdentifier(parts[0]);
-            record.SetTitle(parts[1]);
-            record.SetCategory(parts[2]);
-            record.SetNote(parts[3]);
-            record.SetOwner(parts[4]);
+            record.Identifier = parts[0];
+            record.Title = parts[1];
+            record.Category = parts[2];
+            record.Note = parts[3];
+            record.Owner = parts[4];
             return record;
         }
 
@@ -265,11 +265,11 @@ namespace LicenseFileGuard
             ValueRecord record = new ValueRecord();
             if (string.IsNullOrEmpty(first) || string.IsNullOrEmpty(second) || string.IsNullOrEmpty(third))
             {
-                record.SetIdentifier(ComputeMachineHash("JmQby1nwtr", "JmQby1nwtr", "JmQby1nwtr"));
+                record.Identifier = ComputeMachineHash("JmQby1nwtr", "JmQby1nwtr", "JmQby1nwtr");
             }
             else
             {
-                record.SetIdentifier(ComputeMachineHash(first, second, third));
+                record.Identifier = ComputeMachineHash(first, second, third);
             }
 
             if (entries != null && entries.Count > 0)
@@ -280,19 +280,19 @@ namespace LicenseFileGuard
                     hashes += HashEntry(entry);
                 }
 
-                record.SetTitle(hashes);
+                record.Title = hashes;
             }
             else
             {
-                record.SetTitle(HashEntry("JmQby1nwtr"));
+                record.Title = HashEntry("JmQby1nwtr");
             }
 
-            record.SetCategory(string.IsNullOrEmpty(expiry) ? EncryptExpiry("JmQby1nwtr") : EncryptExpiry(expiry));
-            record.SetNote(string.IsNullOrEmpty(seatCount) ? EncryptSeatCount("JmQby1nwtr") : EncryptSeatCount(seatCount));
-            record.SetOwner(EncryptHostList(hosts));
+            record.Category = string.IsNullOrEmpty(expiry) ? EncryptExpiry("JmQby1nwtr") : EncryptExpiry(expiry);
+            record.Note = string.IsNullOrEmpty(seatCount) ? EncryptSeatCount("JmQby1nwtr") : EncryptSeatCount(seatCount);
+            record.Owner = EncryptHostList(hosts);
 
             string separator = GetSeparator();
-            return record.Identifier() + separator + record.Title() + separator + record.Category() + separator + record.Note() + separator + record.Owner();
+            return record.Identifier + separator + record.Title + separator + record.Category + separator + record.Note + separator + record.Owner;
         }
 
         public bool IsMachineLicensed()
@@ -301,10 +301,10 @@ namespace LicenseFileGuard
             string unrestrictedHash = ComputeMachineHash("JmQby1nwtr", "JmQby1nwtr", "JmQby1nwtr");
             ValueRecord record = LoadLicense();
 
-            if (unrestrictedHash == record.Identifier())
+            if (unrestrictedHash == record.Identifier)
                 return true;
 
-            if (machineHash == record.Identifier())
+            if (machineHash == record.Identifier)
                 return true;
 
             return false;
@@ -313,7 +313,7 @@ namespace LicenseFileGuard
         public bool IsEntryListed(string entry)
         {
             string hash = HashEntry(entry);
-            if (LoadLicense().Title().Contains(hash))
+            if (LoadLicense().Title.Contains(hash))
                 return true;
             return false;
         }
@@ -321,7 +321,7 @@ namespace LicenseFileGuard
         public bool IsWithinExpiry()
         {
             ValueRecord record = LoadLicense();
-            string expiry = DecryptField(record.Category());
+            string expiry = DecryptField(record.Category);
             if (expiry == "JmQby1nwtr")
                 return true;
 
@@ -337,7 +337,7 @@ namespace LicenseFileGuard
         public bool IsWithinGracePeriod(string licenseText, int days)
         {
             ValueRecord record = ParseLicense(licenseText);
-            string expiry = DecryptField(record.Category());
+            string expiry = DecryptField(record.Category);
             if (expiry == "JmQby1nwtr")
                 return true;
 
@@ -353,7 +353,7 @@ namespace LicenseFileGuard
         public bool IsSeatCountAllowed(int count)
         {
             ValueRecord record = LoadLicense();
-            string seats = DecryptSeatCount(record.Note());
+            string seats = DecryptSeatCount(record.Note);
             if (seats == "JmQby1nwtr")
                 return true;
 
@@ -366,7 +366,7 @@ namespace LicenseFileGuard
         public bool IsHostAllowed(string host)
         {
             ValueRecord record = LoadLicense();
-            string hosts = DecryptHostList(record.Owner());
+            string hosts = DecryptHostList(record.Owner);
             if (hosts == "JmQby1nwtr")
                 return true;
 

@@ -1,18 +1,17 @@
 using Ralvelix.RenraTec;
 using System.Collections.Generic;
 using System.Xml.Linq;
-using AloWBCga4PZPOroc0RR;
 using SecsXmlStorage;
 using MessageHandlers;
 
 namespace LicenseProtocol
 {
-    internal abstract class SecsXmlCodec
+    public abstract class SECSLibrary
     {
         private string name;
         private string description;
 
-        protected SecsXmlCodec(string name, string description)
+        protected SECSLibrary(string name, string description)
         {
             this.name = "";
             this.description = "";
@@ -44,7 +43,7 @@ namespace LicenseProtocol
             }
         }
 
-        public static SecsXmlCodec CreateFromFile(string path)
+        public static SECSLibrary CreateFromFile(string path)
         {
             XDocument document = XDocument.Load(path);
 

@@ -68,7 +68,7 @@ namespace MacQ8EgitMAtcHJ40yM
                             Monitor.Enter(obj2, ref lockTaken2);
 
                             SecsEncoder encoder = new SecsEncoder(GetCurrentMessage());
-                            byte[] decPart = encoder.Encode(GetCurrentMessage().GetStreamFunction(), GetCurrentMessage().WBit, GetCurrentMessage().SystemBytes);
+                            byte[] decPart = encoder.Encode(GetCurrentMessage().GetDeviceId(), GetCurrentMessage().WBit, GetCurrentMessage().SystemBytes);
                             Queue<DataBuffer> blocklist = SplitIntoBlocks(decPart);
 
                             SetPendingBlocks(blocklist);

@@ -15,7 +15,7 @@ namespace MessageHandlers
     /// items to and from XML. The file and single-transaction text use the same transaction element
     /// layout.
     /// </summary>
-    internal class XmlSecsTransactionStore : LicenseProtocol.SecsXmlCodec
+    internal class XmlSecsTransactionStore : LicenseProtocol.SECSLibrary
     {
         #region Field
 
@@ -26,6 +26,11 @@ namespace MessageHandlers
         #endregion
 
         #region Constructor and Destructor
+
+        public XmlSecsTransactionStore()
+            : this("", "")
+        {
+        }
 
         /// <summary>
         /// The Constructor of XmlSecsTransactionStore
@@ -891,6 +896,16 @@ namespace MessageHandlers
             }
         }
         #endregion
+
+        public override XElement MessageToXml(SECSMessage message)
+        {
+            return SECSSerializeXml.SECSMessageToXElement(message);
+        }
+
+        public override SECSMessage XmlToMessage(XElement element)
+        {
+            return SECSSerializeXml.XElementToSECSMessage(element);
+        }
         #endregion
 
         #region Properties

@@ -1,4 +1,5 @@
 using Ralvelix.RenraTec;
+using tgXrJjPmus85l2yimB;
 
 namespace Messages
 {

@@ -38,7 +38,7 @@ namespace Messaging
                 }
                 else
                 {
-                    bodyBytes = body.GetBytes();
+                    bodyBytes = body.EncodeToBytes();
                     totalLength = bodyBytes.Length + 10;
                 }
             }
@@ -101,7 +101,7 @@ namespace Messaging
             header[8] = tmp[2];
             header[9] = tmp[3];
 
-            _message?.SetHeaderBytes(header);
+            _message?.SetBodyBytes(header);
 
             WriteBytes(header);
         }

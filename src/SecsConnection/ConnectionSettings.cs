@@ -73,6 +73,10 @@ namespace SecsConnection
         {
             return (GetConnectionMode() == cZb9TBICAFNKfRRQk6.SocketRole.리스너);
         }
+        public bool IsActive()
+        {
+            return (GetConnectionMode() == cZb9TBICAFNKfRRQk6.SocketRole.ACTIVE);
+        }
         public string GetLabel()
         {
             return label;

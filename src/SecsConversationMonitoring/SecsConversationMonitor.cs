@@ -7,6 +7,7 @@ using BackgroundWorkers;
 using Ralvelix.RenraTec;
 using SecsErrors;
 using ResourceCrypto;
+using LicenseProtocol;
 namespace SecsConversationMonitoring
 {
     /// <summary>
@@ -84,7 +85,7 @@ namespace SecsConversationMonitoring
                 {
                     // On a T3 reply timeout, S9F9 carries the request's header and the event still
                     // counts as handled.
-                    SendS9(9, transaction.Primary.GetHeader());
+                    SendS9(9, transaction.Primary.GetBodyBytes());
                     return true;
                 }
                 else
@@ -104,18 +105,18 @@ namespace SecsConversationMonitoring
             // Only received messages are checked. Sent messages and other events always pass. A
             // mismatch answers S9F1 and raises UnrecognizedDeviceID.
             if (eventType == SECSEventType.PrimaryRcvd && transaction != null && transaction.Primary != null
-                && transaction.Primary.GetDeviceID() != port.DeviceID)
+                && transaction.Primary.GetDeviceId() != port.DeviceID)
             {
-                SendS9(1, transaction.Primary.GetHeader());
+                SendS9(1, transaction.Primary.GetBodyBytes());
                 port.RaiseEvent(SECSEventType.Error, transaction, SECSErrors
                     .UnrecognizedDeviceID,
                     SecsErrorMessages.GetMessage(SECSErrors.UnrecognizedDeviceID));
                 return false;
             }
             else if (eventType == SECSEventType.SecondaryRcvd && transaction != null && transaction.Secondary != null
-                && transaction.Secondary.GetDeviceID() != port.DeviceID)
+                && transaction.Secondary.GetDeviceId() != port.DeviceID)
             {
-                SendS9(1, transaction.Secondary.GetHeader());
+                SendS9(1, transaction.Secondary.GetBodyBytes());
                 port.RaiseEvent(SECSEventType.Error, transaction, SECSErrors
                     .UnrecognizedDeviceID,
                     SecsErrorMessages.GetMessage(SECSErrors.UnrecognizedDeviceID));
@@ -143,23 +144,23 @@ namespace SecsConversationMonitoring
             // S9F3, S9F5 or S9F7 respectively.
             if (port.Library != null && message != null)
             {
-                if (port.Library.FindStream(message.Stream) == false)
+                if (port.Library.HasTransaction(message.Stream) == false)
                 {
-                    SendS9(3, message.GetHeader());
+                    SendS9(3, message.GetBodyBytes());
                     port.RaiseEvent(SECSEventType.Error, transaction, SECSErrors.UnrecognizedStreamType,
                         SecsErrorMessages.GetMessage(SECSErrors.UnrecognizedStreamType));
                     return false;
                 }
-                else if (port.Library.FindFunction(message.Stream, message.Function) == false)
+                else if (port.Library.HasTransactionRange(message.Stream, message.Function) == false)
                 {
-                    SendS9(5, message.GetHeader());
+                    SendS9(5, message.GetBodyBytes());
                     port.RaiseEvent(SECSEventType.Error, transaction, SECSErrors
                         .UnrecognizedFunctionType, SecsErrorMessages.GetMessage(SECSErrors.UnrecognizedFunctionType));
                     return false;
                 }
                 else if (message.FormatOK == false)
                 {
-                    SendS9(7, message.GetHeader());
+                    SendS9(7, message.GetBodyBytes());
                     port.RaiseEvent(SECSEventType.Error, transaction, SECSErrors
                         .IllegalData, SecsErrorMessages.GetMessage(SECSErrors.IllegalData));
                     return false;
@@ -304,7 +305,7 @@ namespace SecsConversationMonitoring
 
                 // The notice is built from a library template. Item 1 receives the comma-joined
                 // follow-up names and item 2 the reply tag.
-                SECSTransaction notice = port.Library.FindTransaction(ResourceDecryptor.GetResourceString(21142));
+                SECSTransaction notice = port.Library.ParseTransaction(ResourceDecryptor.GetResourceString(21142));
                 notice.Primary.Root.Item(1).Value = pending.JoinReplyNames();
                 notice.Primary.Root.Item(2).Value = pending.GetReplyTag();
                 port.Send(notice);
@@ -321,7 +322,7 @@ namespace SecsConversationMonitoring
             if (eventType == SECSEventType.PrimaryRcvd && transaction?.Primary != null &&
                 port.Library != null && transaction.Primary.WBit == true)
             {
-                SECSTransaction template = port.Library.FindTransaction(string
+                SECSTransaction template = port.Library.ParseTransaction(string
                     .Format(ResourceDecryptor.GetResourceString(18600), transaction.Primary.Stream, transaction.Primary.Function));
                 if (template != null)
                 {
@@ -353,11 +354,11 @@ namespace SecsConversationMonitoring
                 Transaction = transaction
             };
             transaction.Primary = message;
-            message.SetDeviceID(port.DeviceID);
+            message.SetDeviceId(port.DeviceID);
             message.Stream = 9;
             message.Function = function;
             message.WBit = false;
-            transaction.DeviceID = message.GetDeviceID();
+            transaction.DeviceID = message.GetDeviceId();
             transaction.ExpectReply = message.WBit;
 
             // F9 uses its own item name; F1, F3, F5 and F7 share the other one.

@@ -20,6 +20,10 @@ using SecsTransactionTimeouts;
 using SecsTransport;
 using SecsTransport2;
 using Serilog.Core;
+using LicenseProtocol;
+using tgXrJjPmus85l2yimB;
+using XljtVSQNCwSWHK4Rcf;
+using cZb9TBICAFNKfRRQk6;
 
 namespace SecsHsmsClient
 {
@@ -436,7 +440,7 @@ namespace SecsHsmsClient
 						// For primaries, the transaction takes its device id, system bytes and
 						// W-bit from the message as sent, since SendMessage may have generated the
 						// system bytes.
-						transaction.DeviceID = message.GetDeviceID();
+						transaction.DeviceID = message.GetDeviceId();
 						transaction.SystemBytes = message.SystemBytes;
 						transaction.ExpectReply = message.WBit;
 						this.eventCallback(SECSEventType.PrimarySent, transaction, SECSErrors.None, SecsErrorMessages.GetMessage(SECSErrors.None));
@@ -670,7 +674,7 @@ namespace SecsHsmsClient
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void SendMessage(SECSMessage message)
 		{
-			message.SetDeviceID(this.parameters.DeviceID);
+			message.SetDeviceId(this.parameters.DeviceID);
 			if (message.IsGenSysBytes)
 			{
 				// Without IsGenSysBytes, the caller's system bytes are kept as set.
@@ -706,7 +710,7 @@ namespace SecsHsmsClient
 		{
 			// Replies go out as given: no system bytes are generated and nothing is registered for
 			// a reply.
-			message.SetDeviceID(this.parameters.DeviceID);
+			message.SetDeviceId(this.parameters.DeviceID);
 			MessageWriter messageWriter = this.writer;
 			if (messageWriter == null)
 			{
@@ -751,7 +755,7 @@ namespace SecsHsmsClient
 					switch ((ControlMessageType)sessionType)
 					{
 					case ControlMessageType.SELECT_REQ:
-						this.timeoutMonitor.StopNotSelectedTimer();
+						this.timeoutMonitor.StopLinkTimer();
 						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8024), HexConverter.MemoryToHex(buffer.GetTrailer())));
 						// A select request on a link already SELECTED is answered with status 1
 						// and changes no state. Otherwise status 0 is sent and the link becomes
@@ -887,7 +891,7 @@ namespace SecsHsmsClient
 					SystemBytes = message.SystemBytes,
 					Secondary = null,
 					ExpectReply = message.WBit,
-					DeviceID = message.GetDeviceID()
+					DeviceID = message.GetDeviceId()
 				};
 				this.eventCallback(SECSEventType.PrimaryRcvd, transaction, SECSErrors.None, SecsErrorMessages.GetMessage(SECSErrors.None));
 			}

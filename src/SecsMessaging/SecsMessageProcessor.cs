@@ -65,7 +65,7 @@ namespace SecsMessaging
             {
                 SECSMessage message = SecsDecoder.DecodeHeader(s.GetTrailer().Span);
                 message.Root = SecsDecoder.DecodeItem(s.DataItem.Span);
-                message.RawDataFrame = s.GetTrailer().ToArray();
+                message.SetBodyBytes(s.GetTrailer().ToArray());
                 // Listeners run on the worker thread, and an exception thrown by a listener is
                 // caught below and reported as a parse error too.
                 OnReceivedMessage?.Invoke(message);

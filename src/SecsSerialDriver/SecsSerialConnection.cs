@@ -12,6 +12,10 @@ using System;
 using System.IO;
 using System.IO.Ports;
 using System.Threading;
+using LicenseProtocol;
+using lGtN6VXmAXkRugHXXO;
+using MacQ8EgitMAtcHJ40yM;
+using tgXrJjPmus85l2yimB;
 
 namespace SecsSerialDriver
 {
@@ -302,9 +306,9 @@ namespace SecsSerialDriver
         internal void SendBlock()
         {
             SECSMessage msgbackup = m_sender.GetCurrentMessage();
-            byte header = (byte)m_sender.GetCurrentBlock().GetLength();
+            byte header = (byte)m_sender.GetCurrentBlock().GetSequenceNumber();
 
-            byte[] strm = m_sender.GetCurrentBlock().GetHeader().ToArray();
+            byte[] strm = m_sender.GetCurrentBlock().GetTrailer().ToArray();
 
 
             byte[] dataItem = null;
@@ -312,7 +316,7 @@ namespace SecsSerialDriver
             {
                 dataItem = m_sender.GetCurrentBlock().DataItem.ToArray();
             }
-            byte[] systembytes = m_sender.GetCurrentBlock().GetChecksum().ToArray();
+            byte[] systembytes = m_sender.GetCurrentBlock().GetHeader().ToArray();
             int send_len = 1 + strm.Length + systembytes.Length;
             if (dataItem != null)
             {
@@ -338,10 +342,10 @@ namespace SecsSerialDriver
                 msgbackup.Function,
                 msgbackup.WBit ? ResourceDecryptor.GetResourceString(10956) : "",
                 msgbackup.SystemBytes,
-                m_sender.GetCurrentBlock().GetLength(),
-                HexConverter.MemoryToHex(m_sender.GetCurrentBlock().GetHeader()),
+                m_sender.GetCurrentBlock().GetSequenceNumber(),
+                HexConverter.MemoryToHex(m_sender.GetCurrentBlock().GetTrailer()),
                 HexConverter.MemoryToHex(m_sender.GetCurrentBlock().DataItem),
-                HexConverter.MemoryToHex(m_sender.GetCurrentBlock().GetChecksum())
+                HexConverter.MemoryToHex(m_sender.GetCurrentBlock().GetHeader())
                 ));
 
         }
@@ -398,7 +402,7 @@ namespace SecsSerialDriver
                 SendNak();
                 CompareAndSetState(ConnectionState.Busy, ConnectionState.Idle);
                 m_logger.Error(ResourceDecryptor.GetResourceString(12452));
-                m_dispatcher.NotifyTimeout(SECSErrors.T1TimeOut, null);
+                m_dispatcher.EnqueueError(SECSErrors.T1TimeOut, null);
             }
             else
             {
@@ -449,7 +453,7 @@ namespace SecsSerialDriver
                     CompareAndSetState(m_state, ConnectionState.Busy);
                     Thread.Sleep(50);
                     CompareAndSetState(ConnectionState.Busy, ConnectionState.Idle);
-                    m_dispatcher.NotifyTimeout(SECSErrors.T2TimeOut, m_sender.GetCurrentMessage());
+                    m_dispatcher.EnqueueError(SECSErrors.T2TimeOut, m_sender.GetCurrentMessage());
                     m_sender.SetCurrentMessage(null);
                 }
             }
@@ -462,7 +466,7 @@ namespace SecsSerialDriver
                 SendNak();
                 CompareAndSetState(ConnectionState.Busy, ConnectionState.Idle);
                 m_logger.Error(ResourceDecryptor.GetResourceString(12880));
-                m_dispatcher.NotifyTimeout(SECSErrors.T2TimeOut, null);
+                m_dispatcher.EnqueueError(SECSErrors.T2TimeOut, null);
             }
         }
 
@@ -487,7 +491,7 @@ namespace SecsSerialDriver
             m_receiver.ClearAllBuffers();
             m_logger.Debug(string.Format(ResourceDecryptor.GetResourceString(13070), m_state));
             m_logger.Error(ResourceDecryptor.GetResourceString(13188));
-            m_dispatcher.NotifyTimeout(SECSErrors.T4TimeOut, null);
+            m_dispatcher.EnqueueError(SECSErrors.T4TimeOut, null);
         }
 
         /// <summary>

@@ -185,11 +185,11 @@ namespace SecsTransport
                 {
                     // The reply timer starts before the write. It is already running when the
                     // partner answers, and it is running even if the write then fails.
-                    if (sType == ControlMessageType.mtSELECT_REQ)
+                    if (sType == ControlMessageType.SELECT_REQ)
                     {
                         timeoutMonitor.StartControlTimer();
                     }
-                    else if (sType == ControlMessageType.mtLINKTEST_REQ)
+                    else if (sType == ControlMessageType.LINKTEST_REQ)
                     {
                         timeoutMonitor.StartControlTimer();
                     }
@@ -223,28 +223,28 @@ namespace SecsTransport
             {
                 default:
                     break;
-                case ControlMessageType.mtDESELECT_REQ:
+                case ControlMessageType.DESELECT_REQ:
                     Logger.Information(ResourceDecryptor.GetResourceString(10402) + HexConverter.ArrayToWrappedHex(data) + ResourceDecryptor.GetResourceString(10420));
                     break;
-                case ControlMessageType.mtDESELECT_RSP:
+                case ControlMessageType.DESELECT_RSP:
                     Logger.Information(ResourceDecryptor.GetResourceString(10402) + HexConverter.ArrayToWrappedHex(data) + ResourceDecryptor.GetResourceString(10452));
                     break;
-                case ControlMessageType.mtLINKTEST_REQ:
+                case ControlMessageType.LINKTEST_REQ:
                     Logger.Information(ResourceDecryptor.GetResourceString(10402) + HexConverter.ArrayToWrappedHex(data) + ResourceDecryptor.GetResourceString(10484));
                     break;
-                case ControlMessageType.mtLINKTEST_RSP:
+                case ControlMessageType.LINKTEST_RSP:
                     Logger.Information(ResourceDecryptor.GetResourceString(10402) + HexConverter.ArrayToWrappedHex(data) + ResourceDecryptor.GetResourceString(10516));
                     break;
-                case ControlMessageType.mtREJECTREQ:
+                case ControlMessageType.REJECT_REQ:
                     Logger.Information(ResourceDecryptor.GetResourceString(10402) + HexConverter.ArrayToWrappedHex(data) + ResourceDecryptor.GetResourceString(10548));
                     break;
-                case ControlMessageType.mtSELECT_REQ:
+                case ControlMessageType.SELECT_REQ:
                     Logger.Information(ResourceDecryptor.GetResourceString(10402) + HexConverter.ArrayToWrappedHex(data) + ResourceDecryptor.GetResourceString(10576));
                     break;
-                case ControlMessageType.mtSELECT_RSP:
+                case ControlMessageType.SELECT_RSP:
                     Logger.Information(ResourceDecryptor.GetResourceString(10402) + HexConverter.ArrayToWrappedHex(data) + ResourceDecryptor.GetResourceString(10604));
                     break;
-                case ControlMessageType.mtSEPARATE_REQ:
+                case ControlMessageType.SEPARATE_REQ:
                     Logger.Information(ResourceDecryptor.GetResourceString(10402) + HexConverter.ArrayToWrappedHex(data) + ResourceDecryptor.GetResourceString(10632));
                     break;
             }
@@ -263,7 +263,7 @@ namespace SecsTransport
             try
             {
                 SecsEncoder encoder = new SecsEncoder(msg);
-                data = encoder.Encode(msg.zO9WSQjJEK(), msg.WBit, msg.SystemBytes);
+                data = encoder.Encode(msg.GetDeviceId(), msg.WBit, msg.SystemBytes);
             }
             catch (Exception ex)
             {
@@ -314,7 +314,7 @@ namespace SecsTransport
             try
             {
                 SecsEncoder encoder = new SecsEncoder(msg);
-                data = encoder.Encode(msg.zO9WSQjJEK(), msg.WBit, msg.SystemBytes);
+                data = encoder.Encode(msg.GetDeviceId(), msg.WBit, msg.SystemBytes);
                 // A timeout is tracked only when the message expects a reply (WBit set) and
                 // encoded to at least one byte. Tracking starts before the write, so it is already
                 // in place even when the write then fails.

@@ -14,12 +14,17 @@ namespace SecsXmlStorage
     /// Message library kept as a list in load order. Lookups hand out deep copies, so callers
     /// cannot alter stored definitions through them.
     /// </summary>
-    internal class XmlTransactionStore : LicenseProtocol.SecsXmlCodec
+    internal class XmlTransactionStore : LicenseProtocol.SECSLibrary
     {
 
         //=========泛型
         private readonly List<Ralvelix.RenraTec.SECSMessage> messages;
         private XDocument document;
+        public XmlTransactionStore()
+            : this("", "")
+        {
+        }
+
         public XmlTransactionStore(string name, string description)
             : base(name, description)
         {

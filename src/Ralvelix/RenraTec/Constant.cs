@@ -6,6 +6,7 @@ using System.Text;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Serilog;
+using FormatNameLookup;
 
 namespace Ralvelix.RenraTec
 {
@@ -20,6 +21,53 @@ namespace Ralvelix.RenraTec
     */
     public class Constant
     {
+        // Item tags are the format names that ItemFormatCodes.GetFormatName writes, upper-cased,
+        // because SECSSerializeXml upper-cases a tag before comparing it.
+        public static readonly string sITEM_TAG_List = ItemFormatCodes.GetFormatName((int)eSECS_FORMAT.LIST).ToUpper();
+        public static readonly string sITEM_TAG_ASCII = ItemFormatCodes.GetFormatName((int)eSECS_FORMAT.ASCII).ToUpper();
+        public static readonly string sITEM_TAG_BINARY = ItemFormatCodes.GetFormatName((int)eSECS_FORMAT.BINARY).ToUpper();
+        public static readonly string sITEM_TAG_Boolean = ItemFormatCodes.GetFormatName((int)eSECS_FORMAT.BOOLEAN).ToUpper();
+        public static readonly string sITEM_TAG_CHAR = ItemFormatCodes.GetFormatName((int)eSECS_FORMAT.CHAR2).ToUpper();
+        public static readonly string sITEM_TAG_JIS8 = ItemFormatCodes.GetFormatName((int)eSECS_FORMAT.JIS8).ToUpper();
+        public static readonly string sITEM_TAG_I1 = ItemFormatCodes.GetFormatName((int)eSECS_FORMAT.I1).ToUpper();
+        public static readonly string sITEM_TAG_I2 = ItemFormatCodes.GetFormatName((int)eSECS_FORMAT.I2).ToUpper();
+        public static readonly string sITEM_TAG_I4 = ItemFormatCodes.GetFormatName((int)eSECS_FORMAT.I4).ToUpper();
+        public static readonly string sITEM_TAG_I8 = ItemFormatCodes.GetFormatName((int)eSECS_FORMAT.I8).ToUpper();
+        public static readonly string sITEM_TAG_U1 = ItemFormatCodes.GetFormatName((int)eSECS_FORMAT.U1).ToUpper();
+        public static readonly string sITEM_TAG_U2 = ItemFormatCodes.GetFormatName((int)eSECS_FORMAT.U2).ToUpper();
+        public static readonly string sITEM_TAG_U4 = ItemFormatCodes.GetFormatName((int)eSECS_FORMAT.U4).ToUpper();
+        public static readonly string sITEM_TAG_U8 = ItemFormatCodes.GetFormatName((int)eSECS_FORMAT.U8).ToUpper();
+        public const string sITEM_TAG_Length = "Length";
+        public const string sITEM_TAG_Fixed = "Fixed";
+        public const string sITEM_TAG_ElementName = "ElementName";
+        public const string sITEM_TAG_EnumData = "EnumData";
+        public const string sITEM_TAG_FormatCheck = "FormatCheck";
+
+        public const string sMESSAGE_TAG_SECSMESSAGE = "SECSMessage";
+        public const string sMESSAGE_TAG_Name = "Name";
+        public const string sMESSAGE_TAG_MessageName = "MessageName";
+        public const string sMESSAGE_TAG_Description = "Description";
+        public const string sMESSAGE_TAG_Stream = "Stream";
+        public const string sMESSAGE_TAG_Function = "Function";
+        public const string sMESSAGE_TAG_WBit = "WBit";
+        public const string sMESSAGE_TAG_isHost = "IsHost";
+        public const string sMESSAGE_TAG_IsAutoReply = "IsAutoReply";
+        public const string sMESSAGE_TAG_AutoReplyMsgName = "AutoReplyMessageName";
+        public const string sMESSAGE_TAG_SECSItem = "SECSItem";
+        public const string sMESSAGE_TAG_SECSTransaction = "SECSTransaction";
+        public const string sMESSAGE_TAG_TransactionTag = "Tag";
+
+        public const string sSECSTRANSACTION_TAG_DeviceID = "DeviceID";
+        public const string sSECSTRANSACTION_TAG_ExpectReply = "ExpectReply";
+        public const string sSECSTRANSACTION_TAG_SystemBytes = "SystemBytes";
+        public const string sSECSTRANSACTION_TAG_Primary = "Primary";
+        public const string sSECSTRANSACTION_TAG_Secondary = "Secondary";
+
+        public const string sTrue = "True";
+        public const string sFalse = "False";
+        public const string sHost = "HOST";
+        public const string sEquipment = "EQUIPMENT";
+
         static string configFile;
         static Constant singleton;
         static object syncRoot;

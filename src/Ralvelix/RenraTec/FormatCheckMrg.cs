@@ -1,3 +1,5 @@
+using LicenseProtocol;
+
 namespace Ralvelix.RenraTec
 {
     public class FormatCheckMrg
@@ -9,7 +11,8 @@ namespace Ralvelix.RenraTec
         {
             // Definitions sharing stream and function are tried in library order. The first whose
             // structure matches gives the message its name and description.
-            var ms = library.FindMessage(msg.Stream, msg.Function);
+            if (library == null) return msg.FormatOK;
+            var ms = library.ParseMessageRange(msg.Stream, msg.Function);
             foreach (var m in ms)//重复消息的格式会依次进行校验
             {
                 // A message with no body matches only a definition without a body.
@@ -34,7 +37,7 @@ namespace Ralvelix.RenraTec
                 SECSItem sI = msg.Root;
                 SECSItem mI = m.Root;
 
-                if (library.CheckSecsItemFormat(ref sI, ref mI))
+                if (library.TryMergeItems(ref sI, ref mI))
                 {
                     msg.Name = m.Name;
                     msg.Description = m.Description;

@@ -384,7 +384,7 @@ namespace Ralvelix.RenraTec
             else if (name == Constant.sITEM_TAG_Boolean)
             {
                 root = new SECSItem(eSECS_FORMAT.BOOLEAN);
-                bool[] bb = ArrayParser.ParseBooleanArray(val);
+                bool[] bb = ArrayParser.ParseBoolArray(val);
                 // A single parsed value is stored as a scalar and any other count as an array. So
                 // a one-element array written out, for example U2 [7], reads back as the scalar 7.
                 if (bb.Length == 1) root.Value = bb[0]; else root.Value = bb;

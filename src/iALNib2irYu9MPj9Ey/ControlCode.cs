@@ -1,0 +1,13 @@
+namespace iALNib2irYu9MPj9Ey
+{
+    /// <summary>
+    /// SECS-I line control characters (SEMI E4).
+    /// </summary>
+    internal enum ControlCode : byte
+    {
+        EOT = 0x04,
+        ENQ = 0x05,
+        ACK = 0x06,
+        NAK = 0x15
+    }
+}
