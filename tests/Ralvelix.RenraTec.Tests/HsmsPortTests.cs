@@ -1,0 +1,144 @@
+using System;
+using System.Threading;
+using Ralvelix.RenraTec;
+using Xunit;
+
+namespace Ralvelix.RenraTec.Tests
+{
+    /// <summary>
+    /// Two SECSPorts on loopback: a passive equipment port and an active host port.
+    /// </summary>
+    public class HsmsPortTests
+    {
+        private SECSPort m_equipment;
+        private SECSPort m_host;
+        private PortEvents m_equipmentEvents;
+        private PortEvents m_hostEvents;
+
+        private void Open(int tcpPort, Action<SECSPort> setEquipment = null, Action<SECSPort> setHost = null)
+        {
+            m_equipment = new SECSPort("HSMS_EQP_" + tcpPort);
+            m_equipment.HsmsParameters.ConnectionMode = eHSMS_CONNECT_MODE.PASSIVE;
+            m_equipment.HsmsParameters.LocalPort = tcpPort;
+            m_equipment.HsmsParameters.T5 = 1;
+            setEquipment?.Invoke(m_equipment);
+            m_equipmentEvents = new PortEvents(m_equipment);
+
+            m_host = new SECSPort("HSMS_HOST_" + tcpPort);
+            m_host.HsmsParameters.ConnectionMode = eHSMS_CONNECT_MODE.ACTIVE;
+            m_host.HsmsParameters.IsHost = true;
+            m_host.HsmsParameters.RemotePort = tcpPort;
+            m_host.HsmsParameters.T5 = 1;
+            setHost?.Invoke(m_host);
+            m_hostEvents = new PortEvents(m_host);
+
+            m_equipment.OpenPort();
+            m_host.OpenPort();
+            Assert.NotNull(m_hostEvents.WaitFor(SECSEventType.HSMSConnected));
+            Assert.NotNull(m_equipmentEvents.WaitFor(SECSEventType.HSMSConnected));
+        }
+
+        private void Close()
+        {
+            m_host.ClosePort();
+            m_equipment.ClosePort();
+        }
+
+        [Fact]
+        public void PrimaryWithWBitIsRepliedAndTheReplyItemsArrive()
+        {
+            Open(15101);
+            m_equipmentEvents.OnEvent = (type, transaction) =>
+            {
+                if (type == SECSEventType.PrimaryRcvd)
+                {
+                    transaction.Secondary = PortEvents.S1F2();
+                    m_equipment.Reply(transaction);
+                }
+            };
+            m_host.Send(PortEvents.S1F1());
+
+            var primary = m_equipmentEvents.WaitFor(SECSEventType.PrimaryRcvd);
+            Assert.True(primary.Transaction.Primary.WBit);
+            Assert.Equal(1, primary.Transaction.Primary.Function);
+            Assert.NotNull(m_hostEvents.WaitFor(SECSEventType.PrimarySent));
+            Assert.NotNull(m_equipmentEvents.WaitFor(SECSEventType.SecondarySent));
+            var reply = m_hostEvents.WaitFor(SECSEventType.SecondaryRcvd);
+            Assert.NotNull(reply);
+            SECSMessage secondary = reply.Transaction.Secondary;
+            Assert.Equal(2, secondary.Function);
+            Assert.Equal(primary.Transaction.Primary.SystemBytes, secondary.SystemBytes);
+            Assert.Equal(2, secondary.Root.ItemCount);
+            Assert.Equal("TOOL-7", secondary.Root.Item(1).Value);
+            Assert.Equal("2.1", secondary.Root.Item(2).Value);
+            Close();
+        }
+
+        [Fact]
+        public void ReplyEventWakesTheSenderInsteadOfAnEvent()
+        {
+            Open(15102);
+            m_equipmentEvents.OnEvent = (type, transaction) =>
+            {
+                if (type == SECSEventType.PrimaryRcvd)
+                {
+                    transaction.Secondary = PortEvents.S1F2();
+                    m_equipment.Reply(transaction);
+                }
+            };
+            SECSTransaction transaction = PortEvents.S1F1();
+            ManualResetEvent replied = new ManualResetEvent(false);
+            transaction.SetReplyEvent(replied);
+            m_host.Send(transaction);
+
+            Assert.True(replied.WaitOne(15000));
+            Assert.Equal("TOOL-7", transaction.Secondary.Root.Item(1).Value);
+            Assert.Null(m_hostEvents.WaitFor(SECSEventType.SecondaryRcvd, 500));
+            Close();
+        }
+
+        [Fact]
+        public void UnansweredPrimaryReportsT3TimeOut()
+        {
+            Open(15103, null, host => host.HsmsParameters.T3 = 2);
+            SECSTransaction transaction = PortEvents.S1F1();
+            m_host.Send(transaction);
+
+            var timeout = m_hostEvents.WaitFor(e => e.Type == SECSEventType.Error && e.Error == SECSErrors.T3TimeOut);
+            Assert.NotNull(timeout);
+            Assert.Same(transaction, timeout.Transaction);
+            Assert.Null(transaction.Secondary);
+            Close();
+        }
+
+        [Fact]
+        public void EquipmentAnswersAnotherDeviceIdWithS9F1()
+        {
+            Open(15104, eqp =>
+            {
+                eqp.HsmsParameters.DeviceID = 1;
+                eqp.IsS9FxCheck = true;
+            }, host => host.HsmsParameters.DeviceID = 2);
+            m_host.Send(PortEvents.S1F1());
+
+            var error = m_equipmentEvents.WaitFor(SECSEventType.Error);
+            Assert.Equal(SECSErrors.UnrecognizedDeviceID, error.Error);
+            Assert.Null(m_equipmentEvents.WaitFor(SECSEventType.PrimaryRcvd, 200));
+            var s9 = m_hostEvents.WaitFor(e => e.Type == SECSEventType.PrimaryRcvd && e.Transaction.Primary.Stream == 9);
+            Assert.NotNull(s9);
+            Assert.Equal(1, s9.Transaction.Primary.Function);
+            byte[] header = (byte[])s9.Transaction.Primary.Root.Value;
+            Assert.Equal(new byte[] { 0, 2, 0x81, 1 }, header[0..4]);
+            Close();
+        }
+
+        [Fact]
+        public void ClosePortSeparatesAndThePeerReportsDisconnected()
+        {
+            Open(15105);
+            m_host.ClosePort();
+            Assert.NotNull(m_equipmentEvents.WaitFor(SECSEventType.HSMSDisconnected));
+            m_equipment.ClosePort();
+        }
+    }
+}
