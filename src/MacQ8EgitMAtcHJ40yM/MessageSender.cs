@@ -216,7 +216,7 @@ namespace MacQ8EgitMAtcHJ40yM
                 // The checksum is the plain sum of trailer and data bytes, and only its low 16
                 // bits are kept. The largest sum, 254 × 255 = 64770, fits without truncation.
                 byte[] checksumBytes = ArrayToBytesEncoder.IntToBigEndianBytes(checksum, 4);
-                byte[] checksumField = new byte[4];
+                byte[] checksumField = new byte[2];
                 Array.Copy(checksumBytes, 2, checksumField, 0, 2);
                 block.SetHeader(checksumField);
                 queue.Enqueue(block);

@@ -480,7 +480,7 @@ namespace SecsSerialDriver
                 ForwardSecondaryMessage(s.message);
             }
             m_logger.Debug(ResourceDecryptor.GetResourceString(12974));
-            m_dispatcher.EnqueueEvent(SECSEventType.SecondaryRcvd, s.message.Transaction, SECSErrors.T3TimeOut);
+            m_dispatcher.EnqueueEvent(SECSEventType.Error, s.message.Transaction, SECSErrors.T3TimeOut);
         }
 
         /// <summary>
@@ -509,6 +509,7 @@ namespace SecsSerialDriver
             if (msg.WBit)
             {
                 m_dispatcher.AddPendingMessage(msg);
+                SendPrimaryMessage(msg);
             }
             m_sender.QueueMessage(msg);
         }
