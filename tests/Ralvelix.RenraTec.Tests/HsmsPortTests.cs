@@ -8,7 +8,7 @@ namespace Ralvelix.RenraTec.Tests
     /// <summary>
     /// Two SECSPorts on loopback: a passive equipment port and an active host port.
     /// </summary>
-    public class HsmsPortTests
+    public class HsmsPortTests : IDisposable
     {
         private SECSPort m_equipment;
         private SECSPort m_host;
@@ -38,10 +38,10 @@ namespace Ralvelix.RenraTec.Tests
             Assert.NotNull(m_equipmentEvents.WaitFor(SECSEventType.HSMSConnected));
         }
 
-        private void Close()
+        public void Dispose()
         {
-            m_host.ClosePort();
-            m_equipment.ClosePort();
+            m_host?.ClosePort();
+            m_equipment?.ClosePort();
         }
 
         [Fact]
@@ -71,7 +71,6 @@ namespace Ralvelix.RenraTec.Tests
             Assert.Equal(2, secondary.Root.ItemCount);
             Assert.Equal("TOOL-7", secondary.Root.Item(1).Value);
             Assert.Equal("2.1", secondary.Root.Item(2).Value);
-            Close();
         }
 
         [Fact]
@@ -94,7 +93,6 @@ namespace Ralvelix.RenraTec.Tests
             Assert.True(replied.WaitOne(15000));
             Assert.Equal("TOOL-7", transaction.Secondary.Root.Item(1).Value);
             Assert.Null(m_hostEvents.WaitFor(SECSEventType.SecondaryRcvd, 500));
-            Close();
         }
 
         [Fact]
@@ -108,7 +106,6 @@ namespace Ralvelix.RenraTec.Tests
             Assert.NotNull(timeout);
             Assert.Same(transaction, timeout.Transaction);
             Assert.Null(transaction.Secondary);
-            Close();
         }
 
         [Fact]
@@ -129,7 +126,6 @@ namespace Ralvelix.RenraTec.Tests
             Assert.Equal(1, s9.Transaction.Primary.Function);
             byte[] header = (byte[])s9.Transaction.Primary.Root.Value;
             Assert.Equal(new byte[] { 0, 2, 0x81, 1 }, header[0..4]);
-            Close();
         }
 
         [Fact]
@@ -137,8 +133,8 @@ namespace Ralvelix.RenraTec.Tests
         {
             Open(15105);
             m_host.ClosePort();
+            m_host = null;
             Assert.NotNull(m_equipmentEvents.WaitFor(SECSEventType.HSMSDisconnected));
-            m_equipment.ClosePort();
         }
     }
 }
