@@ -226,8 +226,8 @@ internal class TransactionStore : LicenseProtocol.SECSLibrary
         document = new XDocument();
         XElement xedf = new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(16420));
         document.AddFirst(xedf);
-        xedf.Add(new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(18168), new XText(Name)));
-        xedf.Add(new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(18180), new XText(Description)));
+        xedf.SetAttributeValue(ResourceCrypto.ResourceDecryptor.GetResourceString(18168), Name);
+        xedf.SetAttributeValue(ResourceCrypto.ResourceDecryptor.GetResourceString(18180), Description);
         foreach (KeyValuePair<string, Ralvelix.RenraTec.SECSTransaction> v in transactions)
         {
             Ralvelix.RenraTec.SECSTransaction t = v.Value;
@@ -287,10 +287,10 @@ internal class TransactionStore : LicenseProtocol.SECSLibrary
             return null;
         }
         XElement xtran = new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(22170));
-        xtran.Add(new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(18168), new XText(s.Name)));
-        xtran.Add(new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(18180), new XText(s.Description)));
+        xtran.SetAttributeValue(ResourceCrypto.ResourceDecryptor.GetResourceString(18168), s.Name);
+        xtran.SetAttributeValue(ResourceCrypto.ResourceDecryptor.GetResourceString(18180), s.Description);
         // Written as bool.ToString(), that is "True" or "False".
-        xtran.Add(new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(22424), new XText(s.ExpectReply.ToString())));
+        xtran.SetAttributeValue(ResourceCrypto.ResourceDecryptor.GetResourceString(22424), s.ExpectReply.ToString());
         if (s.Primary != null)
         {
             XElement xmsg = MessageToXml(s.Primary);

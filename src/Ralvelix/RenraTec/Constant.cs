@@ -43,7 +43,8 @@ namespace Ralvelix.RenraTec
         public const string sITEM_TAG_EnumData = "EnumData";
         public const string sITEM_TAG_FormatCheck = "FormatCheck";
 
-        public const string sMESSAGE_TAG_SECSMESSAGE = "SECSMessage";
+        // The stores read the message elements that SECSSerializeXml writes under this name.
+        public static readonly string sMESSAGE_TAG_SECSMESSAGE = ResourceCrypto.ResourceDecryptor.GetResourceString(18206);
         public const string sMESSAGE_TAG_Name = "Name";
         public const string sMESSAGE_TAG_MessageName = "MessageName";
         public const string sMESSAGE_TAG_Description = "Description";

@@ -211,11 +211,11 @@ namespace Ralvelix.RenraTec
                 }
                 else if (name == Constant.sSECSTRANSACTION_TAG_Primary)
                 {
-                    trans.Primary = XElementToSECSMessage(el);
+                    trans.Primary = XElementToSECSMessage(el.Element(Constant.sMESSAGE_TAG_SECSMESSAGE));
                 }
                 else if (name == Constant.sSECSTRANSACTION_TAG_Secondary)
                 {
-                    trans.Secondary = XElementToSECSMessage(el);
+                    trans.Secondary = XElementToSECSMessage(el.Element(Constant.sMESSAGE_TAG_SECSMESSAGE));
                 }
             }
 
