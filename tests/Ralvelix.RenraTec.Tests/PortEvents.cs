@@ -8,7 +8,7 @@ namespace Ralvelix.RenraTec.Tests
     /// <summary>
     /// Records what a port raises, so a test can wait for an event that matches.
     /// </summary>
-    class PortEvents
+    public class PortEvents
     {
         public class Event
         {
