@@ -11,14 +11,7 @@ namespace Ralvelix.RenraTec.Tests
         public void PrimaryWithWBitIsRepliedAndTheReplyItemsArrive()
         {
             Open(15101);
-            m_equipmentEvents.OnEvent = (type, transaction) =>
-            {
-                if (type == SECSEventType.PrimaryRcvd)
-                {
-                    transaction.Secondary = PortEvents.S1F2();
-                    m_equipment.Reply(transaction);
-                }
-            };
+            m_equipmentEvents.ReplyWithS1F2(m_equipment);
             m_host.Send(PortEvents.S1F1());
 
             var primary = m_equipmentEvents.WaitFor(SECSEventType.PrimaryRcvd);
@@ -40,14 +33,7 @@ namespace Ralvelix.RenraTec.Tests
         public void ReplyEventWakesTheSenderInsteadOfAnEvent()
         {
             Open(15102);
-            m_equipmentEvents.OnEvent = (type, transaction) =>
-            {
-                if (type == SECSEventType.PrimaryRcvd)
-                {
-                    transaction.Secondary = PortEvents.S1F2();
-                    m_equipment.Reply(transaction);
-                }
-            };
+            m_equipmentEvents.ReplyWithS1F2(m_equipment);
             SECSTransaction transaction = PortEvents.S1F1();
             ManualResetEvent replied = new ManualResetEvent(false);
             transaction.SetReplyEvent(replied);

@@ -56,6 +56,21 @@ namespace Ralvelix.RenraTec.Tests
             return WaitFor(e => e.Type == type, milliseconds);
         }
 
+        /// <summary>
+        /// From now on the port answers every primary it receives with S1F2().
+        /// </summary>
+        public void ReplyWithS1F2(SECSPort port)
+        {
+            OnEvent = (type, transaction) =>
+            {
+                if (type == SECSEventType.PrimaryRcvd)
+                {
+                    transaction.Secondary = S1F2();
+                    port.Reply(transaction);
+                }
+            };
+        }
+
         public static SECSTransaction S1F1()
         {
             SECSTransaction transaction = new SECSTransaction("S1F1", "Are You There");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO.Ports;
 using System.Reflection;
 using Buffering;
 using MacQ8EgitMAtcHJ40yM;
@@ -52,14 +53,7 @@ namespace Ralvelix.RenraTec.Tests
         public void PrimaryWithWBitIsRepliedAndMatchedBySystemBytes()
         {
             Open("S1F1");
-            m_equipmentEvents.OnEvent = (type, transaction) =>
-            {
-                if (type == SECSEventType.PrimaryRcvd)
-                {
-                    transaction.Secondary = PortEvents.S1F2();
-                    m_equipment.Reply(transaction);
-                }
-            };
+            m_equipmentEvents.ReplyWithS1F2(m_equipment);
             SECSTransaction sent = PortEvents.S1F1();
             m_host.Send(sent);
 
@@ -112,6 +106,26 @@ namespace Ralvelix.RenraTec.Tests
             var timeout = m_hostEvents.WaitFor(e => e.Type == SECSEventType.Error && e.Error == SECSErrors.T3TimeOut);
             Assert.NotNull(timeout);
             Assert.Same(transaction, timeout.Transaction);
+        }
+
+        [Fact]
+        public void SilentLineBidsAgainOnT2UntilTheRetriesRunOut()
+        {
+            m_host = CreatePort("SECS1_HOST_T2", "SECS_SERIAL_A", eSECS1_MS.HOST);
+            m_host.Secs1Parameters.T2 = 0.5;
+            m_hostEvents = new PortEvents(m_host);
+            using SerialPort line = new SerialPort(Environment.GetEnvironmentVariable("SECS_SERIAL_B"));
+            line.Open();
+            m_host.OpenPort();
+            SECSTransaction transaction = PortEvents.S1F1();
+            m_host.Send(transaction);
+
+            var timeout = m_hostEvents.WaitFor(e => e.Type == SECSEventType.Error && e.Error == SECSErrors.T2TimeOut);
+            Assert.NotNull(timeout);
+            Assert.Same(transaction, timeout.Transaction);
+            byte[] received = new byte[line.BytesToRead];
+            line.Read(received, 0, received.Length);
+            Assert.Equal(new byte[] { 0x05, 0x05, 0x05, 0x05 }, received);
         }
 
         [Fact]
