@@ -11,7 +11,6 @@ namespace BackgroundWorkers
     internal abstract class BackgroundTaskBase
     {
         private volatile bool m_running;
-        private Thread m_thread;
 
         /// <summary>
         /// Until SetLogger is called, events go to a logger that writes nothing.
@@ -35,10 +34,10 @@ namespace BackgroundWorkers
         public void Start()
         {
             m_running = true;
-            m_thread = new Thread(DoWork);
-            m_thread.IsBackground = true;
-            m_thread.Name = Name;
-            m_thread.Start();
+            Thread thread = new Thread(DoWork);
+            thread.IsBackground = true;
+            thread.Name = Name;
+            thread.Start();
         }
 
         public void Stop()
