@@ -471,7 +471,7 @@ namespace SecsSerialDriver
         }
 
         /// <summary>
-        /// Stops tracking the message, then reports it as a secondary event carrying T3TimeOut.
+        /// Stops tracking the message, then reports it as an error event carrying T3TimeOut.
         /// </summary>
         private void HandleT3Timeout(MessageContext s)
         {
