@@ -89,12 +89,13 @@ namespace Connections
         /// </summary>
         public void ConnectAsClient()
         {
+            TcpClient client = null;
             try
             {
                 // The port is parsed from GetLocalAddress; a parse or connect failure lands in the
-                // catch below.
+                // catch below, which closes the client.
                 IPEndPoint p_iPEndPoint = new IPEndPoint(IPAddress.Parse(settings.GetRemoteHost()), int.Parse(settings.GetLocalAddress()));
-                TcpClient client = new TcpClient();
+                client = new TcpClient();
                 client.Connect(p_iPEndPoint);
                 // Zero selects fixed 6000 ms send and receive timeouts.
                 if (settings.GetMaxRetries() == 0)
@@ -104,8 +105,8 @@ namespace Connections
                 }
                 else
                 {
-                    client.ReceiveTimeout = settings.GetMaxRetries() + 1000;
-                    client.SendTimeout = settings.GetMaxRetries() + 1000;
+                    client.ReceiveTimeout = settings.GetMaxRetries() * 1000;
+                    client.SendTimeout = settings.GetMaxRetries() * 1000;
                 }
                 // With no subscriber or a stopping worker the socket has no owner, so it is closed
                 // and the status stays DISCONNECTED for the next attempt.
@@ -121,7 +122,7 @@ namespace Connections
             }
             catch (Exception e)
             {
-                
+                client?.Close();
                 // After a stop, failures from the closing connection are not logged.
                 if (IsRunning==true)
                 {
@@ -150,6 +151,13 @@ namespace Connections
                 server.Start();
                 TcpClient client = server.AcceptTcpClient();
                 server.Stop();
+                // As in ConnectAsClient, a socket with no subscriber to own it is closed.
+                if (clientconnetcted == null)
+                {
+                    client.Close();
+                    staus = eConnectionStatus.DISCONNECTED;
+                    return;
+                }
                 staus = eConnectionStatus.CONNECTED;
                 clientconnetcted(client);
             }

@@ -345,9 +345,9 @@ namespace SecsHsmsClient
 			{
 				// The pending entry is dropped so a reply arriving after the timeout finds no
 				// primary and is reported as unknown.
-				if (context.message != null && this.pendingReplies.ContainsKey(context.message.SystemBytes))
+				lock (this.pendingLock)
 				{
-					lock (this.pendingLock)
+					if (context.message != null && this.pendingReplies.ContainsKey(context.message.SystemBytes))
 					{
 						this.pendingReplies.Remove(context.message.SystemBytes);
 					}
@@ -386,10 +386,6 @@ namespace SecsHsmsClient
 					break;
 				case TimerKind.T3:
 				{
-					if (this.eventCallback == null)
-					{
-						break;
-					}
 					// Secondary is cleared so a sender woken by the reply event sees that no reply
 					// came. When such a waiter exists, no T3 error event is raised.
 					SECSTransaction transaction = context.message.Transaction;
@@ -399,7 +395,10 @@ namespace SecsHsmsClient
 						transaction.GetReplyEvent().Set();
 						break;
 					}
-					this.eventCallback(SECSEventType.Error, transaction, SECSErrors.T3TimeOut, SecsErrorMessages.GetMessage(SECSErrors.T3TimeOut));
+					if (this.eventCallback != null)
+					{
+						this.eventCallback(SECSEventType.Error, transaction, SECSErrors.T3TimeOut, SecsErrorMessages.GetMessage(SECSErrors.T3TimeOut));
+					}
 					break;
 				}
 				// Each link test expiry sends a request and restarts the lifetime timer, so link
@@ -695,11 +694,16 @@ namespace SecsHsmsClient
 				message.Transaction.EnqueueTime = DateTime.Now;
 			}
 			// StopWriter may null the field from another thread; reading it once avoids a null
-			// between the check and the call. With no writer, the message is dropped without an
-			// event.
+			// between the check and the call. With no writer, the message is unregistered and
+			// reported as a write error.
 			MessageWriter messageWriter = this.writer;
 			if (messageWriter == null)
 			{
+				lock (this.pendingLock)
+				{
+					this.pendingReplies.Remove(message.SystemBytes);
+				}
+				this.OnWriteError(SECSEventType.PrimarySent, message.Transaction, SecsErrorMessages.GetMessage(SECSErrors.WriteError));
 				return;
 			}
 			messageWriter.EnqueueSend(message);
@@ -816,11 +820,15 @@ namespace SecsHsmsClient
 				if (message.Function % 2 == 0)
 				{
 					SECSMessage primary = null;
+					bool pending;
+					lock (this.pendingLock)
+					{
+						pending = this.pendingReplies.TryGetValue(message.SystemBytes, out primary);
+					}
 					// A reply with no pending primary, either never registered or already timed
 					// out, is reported as unknown.
-					if (this.pendingReplies.ContainsKey(message.SystemBytes))
+					if (pending)
 					{
-						primary = this.pendingReplies[message.SystemBytes];
 						// Untracking stops the T3 timer for this primary.
 						this.timeoutMonitor.UntrackMessage(primary);
 						lock (this.pendingLock)

@@ -21,7 +21,7 @@ namespace SecsIdGeneration
                 // Wraps to 1 so IDs stay in the unsigned 32-bit range and 0 is never issued.
                 if (sessionId >= 4294967295)
                 {
-                    sessionId = 1;
+                    sessionId = 2;
                     return 1;
                 }
                 return sessionId++;

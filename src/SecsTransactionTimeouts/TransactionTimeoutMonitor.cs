@@ -308,7 +308,11 @@ namespace SecsTransactionTimeouts
 				}
 				for (int i = 0; i < list.Count; i++)
 				{
-					PendingEntry hs = pendingMessages[list[i]];
+					// An entry untracked by another thread since the copy is skipped.
+					if (!pendingMessages.TryGetValue(list[i], out PendingEntry hs))
+					{
+						continue;
+					}
 					TimeSpan timeSpan = DateTime.Now - hs.Timestamp;
 					// Elapsed time is turned into seconds because the timeouts are in seconds. For
 					// example, 45,300 ms gives 45.3, which passes a reply timeout of 45; exactly
@@ -349,7 +353,11 @@ namespace SecsTransactionTimeouts
 				{
 					DateTime now = DateTime.Now;
 					TimerKind kind = list[i];
-					PendingEntry hs = activeTimers[kind];
+					// Likewise a timer stopped since the copy.
+					if (!activeTimers.TryGetValue(kind, out PendingEntry hs))
+					{
+						continue;
+					}
 					TimeSpan timeSpan = now - hs.Timestamp;
 					double num = timeSpan.TotalMilliseconds / 1000.0;
 					if ((kind == TimerKind.T6 && num > (double)controlTimeout) || (kind == TimerKind.T7 && num > (double)linkTimeout) || (kind == TimerKind.T8 && num > (double)sessionTimeout) || (kind == TimerKind.Lifetime && num > (double)lifetimeTimeout))

@@ -194,8 +194,13 @@ namespace SecsTransport
                         timeoutMonitor.StartControlTimer();
                     }
                     Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(10272), mSystemBytes, HexConverter.ArrayToWrappedHex(header), sType));
-                    writer.Write(header);
-                    writer.Flush();
+                    // Control frames come from other threads than the worker, so every frame is
+                    // written whole under the writer's lock.
+                    lock (writer)
+                    {
+                        writer.Write(header);
+                        writer.Flush();
+                    }
                     LogControlMessage(sType, header);
                 }
                 catch (Exception ex)
@@ -278,8 +283,11 @@ namespace SecsTransport
                 // An empty encoding is logged as an error and not written.
                 if (data != null && data.Length != 0)
                 {
-                    writer.Write(data);
-                    writer.Flush();
+                    lock (writer)
+                    {
+                        writer.Write(data);
+                        writer.Flush();
+                    }
                     Logger.Information(string.Format(ResourceDecryptor.GetResourceString(10860), msg.Stream, msg.Function, msg.WBit ? ResourceDecryptor.GetResourceString(10956) : "", msg.SystemBytes, data.Length));
                     string formatted = SecsFormatter.FormatMessage(msg);
                     Logger.Warning(ResourceDecryptor.GetResourceString(10402) + formatted);
@@ -340,8 +348,11 @@ namespace SecsTransport
                         // encoding time.
                         msg.Transaction.SendTime = DateTime.Now;
                     }
-                    writer.Write(data);
-                    writer.Flush();
+                    lock (writer)
+                    {
+                        writer.Write(data);
+                        writer.Flush();
+                    }
                     Logger.Information(string.Format(ResourceDecryptor.GetResourceString(10860), msg.Stream, msg.Function, msg.WBit ? ResourceDecryptor.GetResourceString(10956) : "", msg.SystemBytes, data.Length));
                     Logger.Warning(ResourceDecryptor.GetResourceString(10402) + SecsFormatter.FormatMessage(msg));
                     // The false marks the message as a primary rather than a reply.

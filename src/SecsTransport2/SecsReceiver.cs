@@ -136,9 +136,10 @@ namespace SecsTransport2
             {
                 var i = await stream.ReadAsync(byte_Data, l, byte_Data.Length - l);
 
+                // A read of zero bytes means the peer closed the connection.
                 if (i == 0)
                 {
-                    Thread.Sleep(10);
+                    throw new EndOfStreamException();
                 }
 
                 l += i;
@@ -160,7 +161,7 @@ namespace SecsTransport2
 
                     if (i == 0)
                     {
-                        Thread.Sleep(10);
+                        throw new EndOfStreamException();
                     }
 
                     body.Write(chunk, 0, i);

@@ -1,4 +1,5 @@
 using System;
+using System.Net.Sockets;
 using System.Threading;
 using Ralvelix.RenraTec;
 using Xunit;
@@ -75,6 +76,58 @@ namespace Ralvelix.RenraTec.Tests
             Assert.Equal(1, s9.Transaction.Primary.Function);
             byte[] header = (byte[])s9.Transaction.Primary.Root.Value;
             Assert.Equal(new byte[] { 0, 2, 0x81, 1 }, header[0..4]);
+        }
+
+        [Fact]
+        public void SendBeforeTheLinkIsUpReportsAWriteError()
+        {
+            m_host = new SECSPort("HSMS_HOST_15106");
+            m_host.HsmsParameters.ConnectionMode = eHSMS_CONNECT_MODE.ACTIVE;
+            m_host.HsmsParameters.RemotePort = 15106;
+            m_hostEvents = new PortEvents(m_host);
+            m_host.OpenPort();
+            SECSTransaction transaction = PortEvents.S1F1();
+            m_host.Send(transaction);
+
+            var error = m_hostEvents.WaitFor(e => e.Type == SECSEventType.Error && e.Error == SECSErrors.WriteError, 2000);
+            Assert.NotNull(error);
+            Assert.Same(transaction, error.Transaction);
+        }
+
+        [Fact]
+        public void PeerThatDropsTheLinkMidHeaderOrMidBodyIsReportedDisconnected()
+        {
+            m_equipment = new SECSPort("HSMS_EQP_15107");
+            m_equipment.HsmsParameters.LocalPort = 15107;
+            m_equipment.HsmsParameters.T5 = 1;
+            m_equipmentEvents = new PortEvents(m_equipment);
+            m_equipment.OpenPort();
+            byte[] selectRequest = { 0, 0, 0, 10, 255, 255, 0, 0, 0, 1, 0, 0, 0, 1 };
+            // The port listens again T5 after a link ends.
+            static TcpClient Connect()
+            {
+                for (int attempt = 0; ; attempt++)
+                {
+                    try { return new TcpClient("127.0.0.1", 15107); }
+                    catch (SocketException) when (attempt < 50) { Thread.Sleep(100); }
+                }
+            }
+            PortEvents.Event connected = null;
+            PortEvents.Event dropped = null;
+            foreach (byte[] last in new[] { new byte[0], new byte[] { 0, 0, 0, 20, 0, 0 } })
+            {
+                PortEvents.Event connectedBefore = connected;
+                PortEvents.Event droppedBefore = dropped;
+                using (TcpClient peer = Connect())
+                {
+                    peer.GetStream().Write(selectRequest);
+                    connected = m_equipmentEvents.WaitFor(e => e.Type == SECSEventType.HSMSConnected && e != connectedBefore);
+                    Assert.NotNull(connected);
+                    peer.GetStream().Write(last);
+                }
+                dropped = m_equipmentEvents.WaitFor(e => e.Type == SECSEventType.HSMSDisconnected && e != droppedBefore, 8000);
+                Assert.NotNull(dropped);
+            }
         }
 
         [Fact]
