@@ -177,8 +177,8 @@ namespace MacQ8EgitMAtcHJ40yM
 
         /// <summary>
         /// Blocks are built from the bytes after the first 14. Each carries the 10 bytes at offsets
-        /// 4–13 as its trailer, followed by up to 244 data bytes. For a 500-byte input, (500 − 14)
-        /// / 244 = 1 full block, and the last block gets the remaining 242 bytes.
+        /// 4–13 as its trailer, followed by up to 244 data bytes. For a 500-byte input, (500 − 14 −
+        /// 1) / 244 = 1 full block, and the last block gets the remaining 242 bytes.
         /// </summary>
         private Queue<DataBuffer> SplitIntoBlocks(byte[] encoded)
         {
@@ -186,8 +186,8 @@ namespace MacQ8EgitMAtcHJ40yM
             int checksum = 0;
             // The input must hold at least 14 bytes, or the last block's length is negative and
             // its allocation throws. When the bytes after 14 divide evenly by 244, the last block
-            // is empty.
-            int fullBlockCount = (encoded.Length - 14) / 244;
+            // takes the final 244; only a message with no body sends an empty block.
+            int fullBlockCount = (encoded.Length - 14 - 1) / 244;
             for (int i = 0; i < fullBlockCount; i++)
             {
                 checksum = 0;

@@ -81,9 +81,9 @@ namespace SecsDispatching
 
 		public void RemovePendingMessage(Ralvelix.RenraTec.SECSMessage message)
 		{
-			if (_pendingMessages.ContainsKey(message.SystemBytes))
+			lock (_pendingLock)
 			{
-				lock (_pendingLock)
+				if (_pendingMessages.ContainsKey(message.SystemBytes))
 				{
 					try
 					{
@@ -104,11 +104,14 @@ namespace SecsDispatching
 				{
 					if (_eventQueue.Count > 0)
 					{
+						SecsEventArgs obj;
 						lock (_eventLock)
 						{
-							SecsEventArgs obj = _eventQueue.Dequeue();
-							RaiseEvent(obj);
+							obj = _eventQueue.Dequeue();
 						}
+						// Listeners run outside the lock, so one that waits on another thread
+						// does not block the threads that queue events.
+						RaiseEvent(obj);
 					}
 					else
 					{
@@ -158,10 +161,7 @@ namespace SecsDispatching
 				break;
 			}
 			// Listeners run on the worker thread, after the event has been logged.
-			if (_eventOccurred != null)
-			{
-				_eventOccurred(args.EventType, args.Transaction, args.Error, args.Details);
-			}
+			_eventOccurred?.Invoke(args.EventType, args.Transaction, args.Error, args.Details);
 		}
 
 		internal void HandleIncomingMessage(Ralvelix.RenraTec.SECSMessage message)
@@ -179,9 +179,14 @@ namespace SecsDispatching
 				// answered by S1F2. Function 0 is even, so it is treated as a reply.
 				if (message.Function % 2 == 0)
 				{
-					if (_pendingMessages.ContainsKey(message.SystemBytes))
+					Ralvelix.RenraTec.SECSMessage request;
+					bool pending;
+					lock (_pendingLock)
 					{
-						Ralvelix.RenraTec.SECSMessage request = _pendingMessages[message.SystemBytes];
+						pending = _pendingMessages.TryGetValue(message.SystemBytes, out request);
+					}
+					if (pending)
+					{
 						// The request is forwarded and removed before the abort check, so an abort
 						// reply also closes the pending request.
 						_connection.ForwardSecondaryMessage(request);

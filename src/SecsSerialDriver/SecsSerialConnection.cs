@@ -125,14 +125,15 @@ namespace SecsSerialDriver
         /// </summary>
         internal void Terminate()
         {
-            m_receiver.Stop();
+            // After a failed Start there is no receiver, and no port when it could not be built.
+            m_receiver?.Stop();
             m_monitor.RemoveMessageReceived(new TransactionMonitor.MessageReceivedHandler(Halting));
             m_dispatcher.RemoveEventOccurred(new SecsEventHandler(Give));
 
             m_sender.Stop();
             m_monitor.Stop();
             m_dispatcher.Stop();
-            m_port.Close();
+            m_port?.Close();
         }
 
         /// <summary>
@@ -179,6 +180,12 @@ namespace SecsSerialDriver
                 p.Error = SECSErrors.PortNotOpen;
                 p.Details = ResourceDecryptor.GetResourceString(11826);
                 Give(p.EventType, null, p.Error, p.Details);
+                // The workers started above and the port are released before the failure is
+                // passed on.
+                m_sender.Stop();
+                m_monitor.Stop();
+                m_dispatcher.Stop();
+                m_port?.Dispose();
                 throw e;
             }
 
@@ -390,8 +397,8 @@ namespace SecsSerialDriver
         }
 
         /// <summary>
-        /// In Busy or Receiving, any partial receive is discarded and a NAK is sent. The swap to
-        /// Idle applies only when the state is Busy.
+        /// In Busy or Receiving, any partial receive is discarded, a NAK is sent and the state
+        /// returns to Idle.
         /// </summary>
         private void HandleT1Timeout()
         {
@@ -401,6 +408,7 @@ namespace SecsSerialDriver
                 m_receiver.ClearReceiveBuffer();
                 SendNak();
                 CompareAndSetState(ConnectionState.Busy, ConnectionState.Idle);
+                CompareAndSetState(ConnectionState.Receiving, ConnectionState.Idle);
                 m_logger.Error(ResourceDecryptor.GetResourceString(12452));
                 m_dispatcher.EnqueueError(SECSErrors.T1TimeOut, null);
             }
@@ -480,7 +488,7 @@ namespace SecsSerialDriver
                 ForwardSecondaryMessage(s.message);
             }
             m_logger.Debug(ResourceDecryptor.GetResourceString(12974));
-            m_dispatcher.EnqueueEvent(SECSEventType.Error, s.message.Transaction, SECSErrors.T3TimeOut);
+            m_dispatcher.EnqueueEvent(SECSEventType.Error, s.message?.Transaction, SECSErrors.T3TimeOut);
         }
 
         /// <summary>

@@ -296,7 +296,7 @@ namespace SecsSession
                     // count, so a count of n allows n resends before RcvdNAK is raised.
                     if (_sender.GetRetryCount() > 0)
                     {
-                        _port.CompareAndSetState(ConnectionState.Sending, ConnectionState.Connecting);
+                        _port.CompareAndSetState(ConnectionState.WaitAck, ConnectionState.Connecting);
                         _port.SendEnq();
                         int size2 = _sender.GetRetryCount();
                         _sender.SetRetryCount(size2 - 1);
@@ -304,7 +304,7 @@ namespace SecsSession
                     }
                     else
                     {
-                        _port.CompareAndSetState(ConnectionState.Sending, ConnectionState.Idle);
+                        _port.CompareAndSetState(ConnectionState.WaitAck, ConnectionState.Idle);
                         Logger.Debug("received NAK, but no more data for sending");
                         _dispatcher.EnqueueEvent(SECSEventType.Error, _sender.GetCurrentMessage().Transaction, SECSErrors.RcvdNAK);
                         _sender.SetCurrentMessage(null);

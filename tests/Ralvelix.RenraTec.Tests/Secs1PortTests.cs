@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Reflection;
+using System.Threading;
+using BackgroundWorkers;
 using Buffering;
 using MacQ8EgitMAtcHJ40yM;
 using Messaging;
 using Ralvelix.RenraTec;
+using SecsSerialDriver;
 using Xunit;
 
 namespace Ralvelix.RenraTec.Tests
@@ -41,6 +44,21 @@ namespace Ralvelix.RenraTec.Tests
             m_equipmentEvents = new PortEvents(m_equipment);
             m_host.OpenPort();
             m_equipment.OpenPort();
+        }
+
+        /// <summary>
+        /// Opens a host port on SECS_SERIAL_A whose peer is the test itself, on the returned end B.
+        /// </summary>
+        private SerialPort OpenHostOnBareLine(string name, Action<SECSPort> setHost)
+        {
+            m_host = CreatePort("SECS1_HOST_" + name, "SECS_SERIAL_A", eSECS1_MS.HOST);
+            setHost(m_host);
+            m_hostEvents = new PortEvents(m_host);
+            SerialPort line = new SerialPort(Environment.GetEnvironmentVariable("SECS_SERIAL_B"));
+            line.ReadTimeout = 5000;
+            line.Open();
+            m_host.OpenPort();
+            return line;
         }
 
         public void Dispose()
@@ -111,12 +129,7 @@ namespace Ralvelix.RenraTec.Tests
         [Fact]
         public void SilentLineBidsAgainOnT2UntilTheRetriesRunOut()
         {
-            m_host = CreatePort("SECS1_HOST_T2", "SECS_SERIAL_A", eSECS1_MS.HOST);
-            m_host.Secs1Parameters.T2 = 0.5;
-            m_hostEvents = new PortEvents(m_host);
-            using SerialPort line = new SerialPort(Environment.GetEnvironmentVariable("SECS_SERIAL_B"));
-            line.Open();
-            m_host.OpenPort();
+            using SerialPort line = OpenHostOnBareLine("T2", host => host.Secs1Parameters.T2 = 0.5);
             SECSTransaction transaction = PortEvents.S1F1();
             m_host.Send(transaction);
 
@@ -126,6 +139,83 @@ namespace Ralvelix.RenraTec.Tests
             byte[] received = new byte[line.BytesToRead];
             line.Read(received, 0, received.Length);
             Assert.Equal(new byte[] { 0x05, 0x05, 0x05, 0x05 }, received);
+        }
+
+        [Fact]
+        public void LineIsFreeAgainAfterAT1TimeoutOrTheLastNak()
+        {
+            using SerialPort line = OpenHostOnBareLine("FREE", host => host.Secs1Parameters.RetryCount = 1);
+            const byte enq = 0x05, eot = 0x04, nak = 0x15;
+            byte[] Block()
+            {
+                byte[] block = new byte[line.ReadByte() + 2];
+                for (int i = 0; i < block.Length; i++) block[i] = (byte)line.ReadByte();
+                return block;
+            }
+
+            // A block that stops after its first bytes is refused once T1 runs out.
+            line.Write(new[] { enq }, 0, 1);
+            Assert.Equal(eot, line.ReadByte());
+            line.Write(new byte[] { 10, 0, 0 }, 0, 3);
+            Assert.Equal(nak, line.ReadByte());
+            Assert.NotNull(m_hostEvents.WaitFor(e => e.Error == SECSErrors.T1TimeOut));
+            line.Write(new[] { enq }, 0, 1);
+            Assert.Equal(eot, line.ReadByte());
+            line.Write(new byte[] { 10, 0, 0, 1, 1, 0x80, 1, 0, 0, 0, 0, 0, 0x83 }, 0, 13);
+            Assert.Equal(0x06, line.ReadByte());
+
+            // A refused block is bid for and sent again while retries remain.
+            SECSTransaction transaction = PortEvents.S1F1();
+            m_host.Send(transaction);
+            Assert.Equal(enq, line.ReadByte());
+            line.Write(new[] { eot }, 0, 1);
+            byte[] first = Block();
+            line.Write(new[] { nak }, 0, 1);
+            Assert.Equal(enq, line.ReadByte());
+            line.Write(new[] { eot }, 0, 1);
+            Assert.Equal(first, Block());
+            line.Write(new[] { nak }, 0, 1);
+            Assert.Same(transaction, m_hostEvents.WaitFor(e => e.Error == SECSErrors.RcvdNAK).Transaction);
+            line.Write(new[] { enq }, 0, 1);
+            Assert.Equal(eot, line.ReadByte());
+        }
+
+        [Fact]
+        public void ListenerMayWaitForTheReplyToItsSend()
+        {
+            Open("WAIT");
+            m_equipmentEvents.ReplyWithS1F2(m_equipment);
+            bool replied = false;
+            m_hostEvents.OnEvent = (type, transaction) =>
+            {
+                if (type == SECSEventType.PrimarySent)
+                {
+                    replied = SpinWait.SpinUntil(() => transaction.Secondary != null, 5000);
+                }
+            };
+            m_host.Send(PortEvents.S1F1());
+
+            Assert.NotNull(m_hostEvents.WaitFor(SECSEventType.SecondaryRcvd));
+            Assert.True(replied);
+        }
+
+        [Fact]
+        public void PortThatCannotOpenStopsItsWorkers()
+        {
+            m_host = CreatePort("SECS1_MISSING", "SECS_SERIAL_A", eSECS1_MS.HOST);
+            m_host.Secs1Parameters.SerialPort = "/dev/secs-missing";
+            m_hostEvents = new PortEvents(m_host);
+            Assert.ThrowsAny<Exception>(() => m_host.OpenPort());
+
+            Assert.NotNull(m_hostEvents.WaitFor(e => e.Error == SECSErrors.PortNotOpen));
+            BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
+            SecsSerialConnection connection = (SecsSerialConnection)typeof(SECSPort).GetField("m_Secs1", field).GetValue(m_host);
+            foreach (string worker in new[] { "m_sender", "m_monitor", "m_dispatcher" })
+            {
+                Assert.False(((BackgroundTaskBase)typeof(SecsSerialConnection).GetField(worker, field).GetValue(connection)).IsRunning);
+            }
+            m_host.ClosePort();
+            m_host = null;
         }
 
         [Fact]
@@ -157,6 +247,11 @@ namespace Ralvelix.RenraTec.Tests
                 foreach (byte b in data) sum += b;
                 Assert.Equal(new byte[] { (byte)(sum >> 8), (byte)sum }, blocks[i].GetHeader().ToArray());
             }
+
+            // A body of exactly two blocks' data ends with the second block.
+            message.Root = new SECSItem(eSECS_FORMAT.BINARY) { Value = new byte[485] };
+            encoded = new SecsEncoder(message).Encode(0, false, 1);
+            Assert.Equal(2, ((Queue<DataBuffer>)split.Invoke(sender, new object[] { encoded })).Count);
         }
     }
 }

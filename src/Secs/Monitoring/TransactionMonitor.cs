@@ -117,10 +117,7 @@ namespace Secs.Monitoring
                             {
                                 Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(15476), context.message.SystemBytes));
                             }
-                            if (messageReceived != null)
-                            {
-                                messageReceived(context);
-                            }
+                            messageReceived?.Invoke(context);
                         }
                     }
                 }
