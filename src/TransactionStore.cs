@@ -467,11 +467,11 @@ internal class TransactionStore : LicenseProtocol.SECSLibrary
             {
                 return false;
             }
-            // With FormatCheck set, the received value must equal the defined value once both are
-            // converted to text.
+            // With FormatCheck set, the received value must equal the defined value once both items
+            // are converted to text, every value of an array included.
             if (t.FormatCheck)
             {
-                if (s.Value.ToString() != t.Value.ToString())
+                if (s.ToString() != t.ToString())
                 {
                     return false;
                 }
@@ -538,7 +538,7 @@ internal class TransactionStore : LicenseProtocol.SECSLibrary
                 {
                     // For enumerated data the description comes from the constant table, looked up
                     // by the name just copied and the received value as text.
-                    s.Description = Ralvelix.RenraTec.Constant.getInstance().getConstantData(s.Name, s.Value.ToString());
+                    s.Description = Ralvelix.RenraTec.Constant.getInstance().getConstantData(s.Name, Convert.ToString(s.Value));
 
                 }
                 else

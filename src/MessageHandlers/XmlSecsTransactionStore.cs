@@ -364,8 +364,8 @@ namespace MessageHandlers
 
             document.AddFirst(tns);
 
-            tns.Add(new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(18168), new XText(Name)));
-            tns.Add(new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(18180), new XText(Description)));
+            tns.Add(new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(18168), new XText(Name ?? "")));
+            tns.Add(new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(18180), new XText(Description ?? "")));
 
             // Transactions are written in the dictionary's enumeration order, and the file keeps
             // that order.
@@ -396,8 +396,8 @@ namespace MessageHandlers
             }
 
             XElement tran = new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(22454));
-            tran.Add(new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(18168), new XText(transaction.Name)));
-            tran.Add(new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(18180), new XText(transaction.Description)));
+            tran.Add(new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(18168), new XText(transaction.Name ?? "")));
+            tran.Add(new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(18180), new XText(transaction.Description ?? "")));
             // This is written with bool.ToString. XmlToTransaction trims and upper-cases this text
             // before comparing it.
             tran.Add(new XElement(ResourceCrypto.ResourceDecryptor.GetResourceString(22424), new XText(transaction.ExpectReply.ToString())));
@@ -568,12 +568,13 @@ namespace MessageHandlers
                             if (secsItem.IsArray)
                             {
                                 // A binary array goes through the binary formatter and is trimmed.
-                                // A single binary value is written with its own ToString.
+                                // A single binary value is written as a one-element array, so it
+                                // reads back through the same hex parser.
                                 content = new XText(SecsFormatting.SecsFormatter.FormatBinary((byte[])secsItem.Value).Trim());
                             }
                             else
                             {
-                                content = new XText(secsItem.Value.ToString().Trim());
+                                content = new XText(SecsFormatting.SecsFormatter.FormatBinary(new byte[] { (byte)secsItem.Value }).Trim());
                             }
                             break;
                         case eSECS_FORMAT.BOOLEAN:
@@ -740,8 +741,8 @@ namespace MessageHandlers
             else
             {
                 SECSItem item = null;
-                // The value is trimmed, so leading and trailing spaces of ASCII, JIS8 and CHAR2
-                // text are not kept across a save and load.
+                // The value is trimmed for parsing; ASCII, JIS8 and CHAR2 text is read again below
+                // untrimmed, so its leading and trailing spaces are kept across a save and load.
                 string itemValue = ((string)element.Element(ResourceCrypto.ResourceDecryptor.GetResourceString(22568))).Trim();
 
                 // A type that matches none of these names leaves item null, and null is returned
@@ -789,10 +790,10 @@ namespace MessageHandlers
                 }
                 else
                 {
-                    // Text formats keep the trimmed string as it is, with no parsing.
+                    // Text formats keep the untrimmed string as it is, with no parsing.
                     if (item != null && (item.Format == eSECS_FORMAT.ASCII || item.Format == eSECS_FORMAT.JIS8 || item.Format == eSECS_FORMAT.CHAR2))
                     {
-                        item.Value = itemValue;
+                        item.Value = (string)element.Element(ResourceCrypto.ResourceDecryptor.GetResourceString(22568));
                     }
                     else if (item != null)
                     {
@@ -958,8 +959,9 @@ namespace MessageHandlers
                 }
                 if (template.FormatCheck)
                 {
-                    // Values are compared only as the text from ToString.
-                    if (item.Value.ToString() != template.Value.ToString())
+                    // Values are compared only as the items' text from ToString, which lists
+                    // every value of an array.
+                    if (item.ToString() != template.ToString())
                         return false;
                 }
 
@@ -1010,7 +1012,7 @@ namespace MessageHandlers
                     {
                         // For enumerated data, the description is looked up from the item's new
                         // name and its value text instead of being taken from the template.
-                        item.Description = Constant.getInstance().getConstantData(item.Name, item.Value.ToString());
+                        item.Description = Constant.getInstance().getConstantData(item.Name, Convert.ToString(item.Value));
                     }
                     else
                     {

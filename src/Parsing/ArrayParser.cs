@@ -194,7 +194,7 @@ namespace Parsing
             for (int i = 0; i < values.Length; i++)
             {
                 var value = values[i];
-                var parsed = float.Parse(value);
+                var parsed = float.Parse(value, CultureInfo.InvariantCulture);
 
                 result[i] = unchecked((float)parsed);
             }
@@ -211,7 +211,7 @@ namespace Parsing
             for (int i = 0; i < values.Length; i++)
             {
                 var value = values[i];
-                var parsed = double.Parse(value);
+                var parsed = double.Parse(value, CultureInfo.InvariantCulture);
 
                 result[i] = unchecked((double)parsed);
             }

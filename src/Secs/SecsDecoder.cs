@@ -295,7 +295,7 @@ namespace Secs
                         }
                     case eSECS_FORMAT.JIS8:
                         {
-                            item.Value = Encoding.Unicode.GetString(GetLengthBytes(data, ref index, length).ToArray());
+                            item.Value = CodePagesEncodingProvider.Instance.GetEncoding(932).GetString(GetLengthBytes(data, ref index, length).ToArray());
                             break;
                         }
                     default:

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using System.Runtime.CompilerServices;
 using static ResourceCrypto.ResourceDecryptor;
@@ -202,9 +203,9 @@ namespace SecsFormatting
             var x = new StringBuilder();
             foreach (Single i in values)
             {
-                // StringBuilder.Append formats Single with the current culture, so the decimal
-                // separator and digits can differ between machines.
-                x.Append(i); /* Append the item */
+                // Formatted with the invariant culture, as ArrayParser reads it, so the decimal
+                // separator is a dot on every machine.
+                x.Append(i.ToString(CultureInfo.InvariantCulture)); /* Append the item */
                 x.Append(GetResourceString(16678)); /* Append the separator */
             }
             return x.ToString().Trim();
@@ -221,9 +222,9 @@ namespace SecsFormatting
             var x = new StringBuilder();
             foreach (Double i in values)
             {
-                // Double is also formatted with the current culture by StringBuilder.Append, so
-                // 1.5 may appear with a comma on some systems.
-                x.Append(i); /* Append the item */
+                // Double is also formatted with the invariant culture, so 1.5 never appears with
+                // a comma.
+                x.Append(i.ToString(CultureInfo.InvariantCulture)); /* Append the item */
                 x.Append(GetResourceString(16678)); /* Append the separator */
             }
             return x.ToString().Trim();

@@ -288,8 +288,8 @@ namespace SecsXmlStorage
                 if (item.Format != pattern.Format)//格式相等的条件前提下
                     return false;
 
-                // A value-checked pattern requires equal values, compared as text.
-                if (pattern.FormatCheck && item.Value.ToString() != pattern.Value.ToString())//固定值
+                // A value-checked pattern requires equal values, compared as the items' text.
+                if (pattern.FormatCheck && item.ToString() != pattern.ToString())//固定值
                     return false;
 
                 if (pattern.Format == Ralvelix.RenraTec.eSECS_FORMAT.LIST)
@@ -349,7 +349,7 @@ namespace SecsXmlStorage
                     {
                         // Enumerated items take their description from the constant table, keyed
                         // by name and value text.
-                        item.Description = Constant.getInstance().getConstantData(item.Name, item.Value.ToString());
+                        item.Description = Constant.getInstance().getConstantData(item.Name, Convert.ToString(item.Value));
                     }
                     else
                     {

@@ -1,5 +1,8 @@
 using System;
+using System.Globalization;
+using Parsing;
 using Ralvelix.RenraTec;
+using SecsFormatting;
 using Secs;
 using Xunit;
 
@@ -55,10 +58,41 @@ namespace Ralvelix.RenraTec.Tests
             Assert.Equal("AB", decodedList.Item(1).Value);
             Assert.Equal(new uint[] { 1, 2, 3 }, decodedList.Item(2).Item(1).Value);
 
+            // A name is found inside any nested list, not only the first.
+            SECSItem outer = new SECSItem(eSECS_FORMAT.LIST);
+            outer.Add(new SECSItem(eSECS_FORMAT.LIST));
+            SECSItem second = new SECSItem(eSECS_FORMAT.LIST);
+            SECSItem named = new SECSItem(eSECS_FORMAT.U1, "CEID");
+            second.Add(named);
+            outer.Add(second);
+            Assert.Same(named, outer.Item("CEID"));
+
+            // JIS8 text takes one byte a character, half-width katakana included.
+            Assert.Equal(new byte[] { 0x45, 0x03, (byte)'a', 0xB1, 0xB2 }, new SECSItem(eSECS_FORMAT.JIS8) { Value = "aｱｲ" }.EncodeToBytes());
+            Assert.Equal("aｱｲ", SecsDecoder.DecodeItem(new byte[] { 0x45, 0x03, (byte)'a', 0xB1, 0xB2 }).Value);
+
             // A payload of 256 bytes or more takes two length bytes.
             byte[] big = RoundTrip(new SECSItem(eSECS_FORMAT.BINARY) { Value = new byte[300] }).Value as byte[];
             Assert.Equal(300, big.Length);
             Assert.Equal(new byte[] { 0x22, 0x01, 0x2C }, new SECSItem(eSECS_FORMAT.BINARY) { Value = new byte[300] }.EncodeToBytes()[0..3]);
+        }
+
+        [Fact]
+        public void NumberArraysReadDotDecimalsUnderAnyCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal(new[] { 1.5f, -2.25f }, ArrayParser.ParseFloatArray("1.5 -2.25"));
+                Assert.Equal(new[] { 0.125, 3.0 }, ArrayParser.ParseDoubleArray("0.125 3"));
+                Assert.StartsWith("1.5", SecsFormatter.FormatSingles(new[] { 1.5f }));
+                Assert.StartsWith("0.125", SecsFormatter.FormatDoubles(new[] { 0.125 }));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -31,6 +31,11 @@ namespace Ralvelix.RenraTec.Tests
             return new SECSItem(eSECS_FORMAT.U1, name) { Value = value };
         }
 
+        private static SECSItem U1s(string name, params byte[] values)
+        {
+            return new SECSItem(eSECS_FORMAT.U1, name) { Value = values };
+        }
+
         private static SECSTransaction Transaction(string name, SECSItem primaryRoot, SECSItem secondaryRoot)
         {
             SECSTransaction transaction = new SECSTransaction(name, name + " description");
@@ -97,8 +102,8 @@ namespace Ralvelix.RenraTec.Tests
             Assert.Equal("2.1", loaded.Secondary.Root.Item(2).Value);
 
             // XmlSecsTransactionStore writes its own item layout.
-            XmlSecsTransactionStore secsTransactions = new XmlSecsTransactionStore("SECS", "secs transactions");
-            secsTransactions.ApplyTransaction(Transaction("S1F1", Ascii("ASK", "hello"), Ascii("MDLN", "TOOL")));
+            XmlSecsTransactionStore secsTransactions = new XmlSecsTransactionStore("SECS", null);
+            secsTransactions.ApplyTransaction(Transaction("S1F1", Ascii("ASK", " hello "), Ascii("MDLN", "TOOL")));
             path = TempFile();
             secsTransactions.SaveTransaction(path);
             XmlSecsTransactionStore loadedSecs = new XmlSecsTransactionStore();
@@ -107,7 +112,8 @@ namespace Ralvelix.RenraTec.Tests
             loaded = loadedSecs.GetTransactions()["S1F1"];
             Assert.Equal(1, loaded.Primary.Stream);
             Assert.Equal(2, loaded.Secondary.Function);
-            Assert.Equal("hello", loaded.Primary.Root.Value);
+            Assert.Equal("", loadedSecs.Description);
+            Assert.Equal(" hello ", loaded.Primary.Root.Value);
             Assert.Equal("MDLN", loaded.Secondary.Root.Name);
             Assert.Equal("TOOL", loaded.Secondary.Root.Value);
         }
@@ -192,6 +198,10 @@ namespace Ralvelix.RenraTec.Tests
             fixedValue.FormatCheck = true;
             Assert.True(Check(store, U1("", 7), fixedValue));
             Assert.False(Check(store, U1("", 8), fixedValue));
+            SECSItem fixedValues = U1s("CODES", 1, 2);
+            fixedValues.FormatCheck = true;
+            Assert.True(Check(store, U1s("", 1, 2), fixedValues));
+            Assert.False(Check(store, U1s("", 1, 3), fixedValues));
 
             // ASCII longer than Length fails, fixed or not.
             Assert.False(Check(store, Ascii("", "abcdef"), Ascii("TEXT", null, 5)));
@@ -223,6 +233,9 @@ namespace Ralvelix.RenraTec.Tests
             SECSItem fixedValue = U1("CODE", 7);
             fixedValue.FormatCheck = true;
             Assert.False(Check(store, U1("", 8), fixedValue));
+            SECSItem fixedValues = U1s("CODES", 1, 2);
+            fixedValues.FormatCheck = true;
+            Assert.False(Check(store, U1s("", 1, 3), fixedValues));
 
             // Only a fixed ASCII item limits its length.
             Assert.True(Check(store, Ascii("", "abcdef"), Ascii("TEXT", null, 5)));
@@ -250,6 +263,20 @@ namespace Ralvelix.RenraTec.Tests
             fixedValue.FormatCheck = true;
             Assert.True(Check(store, U1("", 7), fixedValue));
             Assert.False(Check(store, U1("", 8), fixedValue));
+            SECSItem fixedValues = U1s("CODES", 1, 2);
+            fixedValues.FormatCheck = true;
+            Assert.False(Check(store, U1s("", 1, 3), fixedValues));
+        }
+
+        [Fact]
+        public void FormatCheckTriesEachDefinitionOfTheStreamAndFunction()
+        {
+            TransactionStore library = new TransactionStore();
+            library.ApplyTransaction(Transaction("S1F1", null, null));
+            library.ApplyTransaction(Transaction("S1F1", Ascii("ASK", null, 5), null));
+            SECSMessage received = new SECSMessage { Stream = 1, Function = 1, Root = Ascii("", "x") };
+            Assert.True(FormatCheckMrg.CheckMsgFormat(library, received));
+            Assert.Equal("ASK", received.Root.Name);
         }
     }
 }

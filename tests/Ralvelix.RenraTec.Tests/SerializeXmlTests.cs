@@ -35,6 +35,8 @@ namespace Ralvelix.RenraTec.Tests
         public void ItemsMessagesAndTransactionsGoToXmlAndBack()
         {
             AssertSample(SECSSerializeXml.XElementToSECSItem(SECSSerializeXml.SECSItemToXElement(Sample())));
+            SECSItem spaced = new SECSItem(eSECS_FORMAT.ASCII) { Value = " A B " };
+            Assert.Equal(" A B ", SECSSerializeXml.XElementToSECSItem(SECSSerializeXml.SECSItemToXElement(spaced)).Value);
 
             SECSMessage message = new SECSMessage("OnLineData", "reply") { Stream = 1, Function = 2, IsHost = true, IsAutoReply = true, AutoReplyMessageName = "next", Root = Sample() };
             SECSMessage read = SECSSerializeXml.XElementToSECSMessage(SECSSerializeXml.SECSMessageToXElement(message));

@@ -84,11 +84,18 @@ namespace Ralvelix.RenraTec
                     // building two instances.
                     if (singleton == null)
                     {
-                        // init runs only after the instance is assigned. A second thread that
-                        // passes the outer null check at this point can see the instance before
-                        // its groups are loaded.
-                        singleton = new Constant(configFile);
-                        singleton.init();
+                        // The instance is published only after init has run, so a thread that
+                        // passes the outer null check never sees it half filled. It is published
+                        // even when init throws, so only the first call fails.
+                        Constant instance = new Constant(configFile);
+                        try
+                        {
+                            instance.init();
+                        }
+                        finally
+                        {
+                            singleton = instance;
+                        }
                     }
                 }
             }

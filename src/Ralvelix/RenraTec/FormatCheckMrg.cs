@@ -15,7 +15,8 @@ namespace Ralvelix.RenraTec
             var ms = library.ParseMessageRange(msg.Stream, msg.Function);
             foreach (var m in ms)//重复消息的格式会依次进行校验
             {
-                // A message with no body matches only a definition without a body.
+                // A message with no body matches only a definition without a body; a definition
+                // that differs in this leaves the next one to be tried.
                 if (msg.Root == null && m.Root == null)
                 {
                     msg.Name = m.Name;
@@ -25,12 +26,12 @@ namespace Ralvelix.RenraTec
 
                 if (msg.Root == null && m.Root != null)
                 {
-                    return false;
+                    continue;
                 }
 
                 if (msg.Root != null && m.Root == null)
                 {
-                    return false;
+                    continue;
                 }
 
 

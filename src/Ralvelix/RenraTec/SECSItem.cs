@@ -176,7 +176,7 @@ namespace Ralvelix.RenraTec
                     return s;
                 }
             }
-            return m_ChildItems.Where(m => m.Format== eSECS_FORMAT.LIST).Select(m=> m.Item(itemName)).FirstOrDefault();
+            return m_ChildItems.Where(m => m.Format== eSECS_FORMAT.LIST).Select(m=> m.Item(itemName)).FirstOrDefault(m => m != null);
         }
         #endregion Methods of list data operations
 
@@ -740,9 +740,9 @@ namespace Ralvelix.RenraTec
             m_bIsArray = false;
             string word = (string)value;
             m_Value = word;
-            // Encoded as UTF-16 little-endian, two bytes per character: "AB" gives four payload
-            // bytes.
-            m_objectValue = Encoding.Unicode.GetBytes(word);
+            // Encoded as JIS 8-bit through Shift_JIS, whose single-byte range it is: ASCII and
+            // half-width katakana take one byte each, so "AB" gives two payload bytes.
+            m_objectValue = CodePagesEncodingProvider.Instance.GetEncoding(932).GetBytes(word);
         }
 
         void ssValChar2(object value)

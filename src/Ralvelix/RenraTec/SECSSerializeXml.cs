@@ -369,13 +369,13 @@ namespace Ralvelix.RenraTec
         {
             SECSItem root = null;
             string name = s.Name.ToString().Trim().ToUpper();
-            // The text is trimmed before any parsing, so leading and trailing spaces in ASCII,
-            // CHAR2 and JIS8 values are lost. For example, " AB " reads back as "AB".
+            // The text is trimmed before any parsing. ASCII, CHAR2 and JIS8 values take the
+            // untrimmed text, so " AB " reads back as " AB ".
             string val = s.Value.Trim();
 
             if (name == Constant.sITEM_TAG_ASCII)
             {
-                root = new SECSItem(eSECS_FORMAT.ASCII) { Value = val };
+                root = new SECSItem(eSECS_FORMAT.ASCII) { Value = s.Value };
             }
             else if (name == Constant.sITEM_TAG_BINARY)
             {
@@ -439,11 +439,11 @@ namespace Ralvelix.RenraTec
             }
             else if (name == Constant.sITEM_TAG_CHAR)
             {
-                root = new SECSItem(eSECS_FORMAT.CHAR2) { Value = val };
+                root = new SECSItem(eSECS_FORMAT.CHAR2) { Value = s.Value };
             }
             else if (name == Constant.sITEM_TAG_JIS8)
             {
-                root = new SECSItem(eSECS_FORMAT.JIS8) { Value = val };
+                root = new SECSItem(eSECS_FORMAT.JIS8) { Value = s.Value };
             }
 
             // An unrecognised tag yields null with no attributes applied. The list reader then
