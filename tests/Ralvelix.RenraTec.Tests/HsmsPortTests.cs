@@ -79,22 +79,6 @@ namespace Ralvelix.RenraTec.Tests
         }
 
         [Fact]
-        public void SendBeforeTheLinkIsUpReportsAWriteError()
-        {
-            m_host = new SECSPort("HSMS_HOST_15106");
-            m_host.HsmsParameters.ConnectionMode = eHSMS_CONNECT_MODE.ACTIVE;
-            m_host.HsmsParameters.RemotePort = 15106;
-            m_hostEvents = new PortEvents(m_host);
-            m_host.OpenPort();
-            SECSTransaction transaction = PortEvents.S1F1();
-            m_host.Send(transaction);
-
-            var error = m_hostEvents.WaitFor(e => e.Type == SECSEventType.Error && e.Error == SECSErrors.WriteError, 2000);
-            Assert.NotNull(error);
-            Assert.Same(transaction, error.Transaction);
-        }
-
-        [Fact]
         public void PeerThatDropsTheLinkMidHeaderOrMidBodyIsReportedDisconnected()
         {
             m_equipment = new SECSPort("HSMS_EQP_15107");

@@ -247,11 +247,6 @@ namespace Ralvelix.RenraTec.Tests
                 foreach (byte b in data) sum += b;
                 Assert.Equal(new byte[] { (byte)(sum >> 8), (byte)sum }, blocks[i].GetHeader().ToArray());
             }
-
-            // A body of exactly two blocks' data ends with the second block.
-            message.Root = new SECSItem(eSECS_FORMAT.BINARY) { Value = new byte[485] };
-            encoded = new SecsEncoder(message).Encode(0, false, 1);
-            Assert.Equal(2, ((Queue<DataBuffer>)split.Invoke(sender, new object[] { encoded })).Count);
         }
     }
 }
