@@ -198,8 +198,7 @@ namespace Ralvelix.RenraTec.Tests
             fixedValue.FormatCheck = true;
             Assert.True(Check(store, U1("", 7), fixedValue));
             Assert.False(Check(store, U1("", 8), fixedValue));
-            SECSItem fixedValues = U1s("CODES", 1, 2);
-            fixedValues.FormatCheck = true;
+            SECSItem fixedValues = new SECSItem(eSECS_FORMAT.U1, "CODES") { Value = new byte[] { 1, 2 }, FormatCheck = true };
             Assert.True(Check(store, U1s("", 1, 2), fixedValues));
             Assert.False(Check(store, U1s("", 1, 3), fixedValues));
 
@@ -233,8 +232,7 @@ namespace Ralvelix.RenraTec.Tests
             SECSItem fixedValue = U1("CODE", 7);
             fixedValue.FormatCheck = true;
             Assert.False(Check(store, U1("", 8), fixedValue));
-            SECSItem fixedValues = U1s("CODES", 1, 2);
-            fixedValues.FormatCheck = true;
+            SECSItem fixedValues = new SECSItem(eSECS_FORMAT.U1, "CODES") { Value = new byte[] { 1, 2 }, FormatCheck = true };
             Assert.False(Check(store, U1s("", 1, 3), fixedValues));
 
             // Only a fixed ASCII item limits its length.
@@ -263,8 +261,7 @@ namespace Ralvelix.RenraTec.Tests
             fixedValue.FormatCheck = true;
             Assert.True(Check(store, U1("", 7), fixedValue));
             Assert.False(Check(store, U1("", 8), fixedValue));
-            SECSItem fixedValues = U1s("CODES", 1, 2);
-            fixedValues.FormatCheck = true;
+            SECSItem fixedValues = new SECSItem(eSECS_FORMAT.U1, "CODES") { Value = new byte[] { 1, 2 }, FormatCheck = true };
             Assert.False(Check(store, U1s("", 1, 3), fixedValues));
         }
 
