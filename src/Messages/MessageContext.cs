@@ -1,5 +1,5 @@
 using Ralvelix.RenraTec;
-using tgXrJjPmus85l2yimB;
+using SecsTimers;
 
 namespace Messages
 {

@@ -7,7 +7,7 @@ namespace SecsConnection
     class ConnectionSettings : ICloneable
     {
         int timeout;
-        cZb9TBICAFNKfRRQk6.SocketRole connectionMode;
+        SocketRole connectionMode;
         string remoteAddress;
         string remoteHost;
         string localAddress;
@@ -33,11 +33,11 @@ namespace SecsConnection
         {
             timeout = s;
         }
-        public cZb9TBICAFNKfRRQk6.SocketRole GetConnectionMode()
+        public SocketRole GetConnectionMode()
         {
             return connectionMode;
         }
-        public void SetConnectionMode(cZb9TBICAFNKfRRQk6.SocketRole s)
+        public void SetConnectionMode(SocketRole s)
         {
             connectionMode = s;
         }
@@ -71,11 +71,11 @@ namespace SecsConnection
         /// </summary>
         public bool IsListener()
         {
-            return (GetConnectionMode() == cZb9TBICAFNKfRRQk6.SocketRole.리스너);
+            return (GetConnectionMode() == SocketRole.PASSIVE);
         }
         public bool IsActive()
         {
-            return (GetConnectionMode() == cZb9TBICAFNKfRRQk6.SocketRole.ACTIVE);
+            return (GetConnectionMode() == SocketRole.ACTIVE);
         }
         public string GetLabel()
         {

@@ -18,12 +18,10 @@ using SecsIdGeneration;
 using SecsMessaging;
 using SecsTransactionTimeouts;
 using SecsTransport;
-using SecsTransport2;
 using Serilog.Core;
 using LicenseProtocol;
-using tgXrJjPmus85l2yimB;
-using XljtVSQNCwSWHK4Rcf;
-using cZb9TBICAFNKfRRQk6;
+using SecsTimers;
+using SecsConnection;
 
 namespace SecsHsmsClient
 {

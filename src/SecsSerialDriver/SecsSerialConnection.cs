@@ -13,9 +13,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Threading;
 using LicenseProtocol;
-using lGtN6VXmAXkRugHXXO;
-using MacQ8EgitMAtcHJ40yM;
-using tgXrJjPmus85l2yimB;
+using SecsTimers;
 
 namespace SecsSerialDriver
 {

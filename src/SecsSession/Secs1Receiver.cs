@@ -9,14 +9,11 @@ using Serilog;
 using Serilog.Core;
 using BackgroundWorkers;
 using Buffering;
-using MacQ8EgitMAtcHJ40yM;
 using SecsDispatching;
 using SecsFormatting;
 using Secs;
 using SecsSerialDriver;
-using iALNib2irYu9MPj9Ey;
-using lGtN6VXmAXkRugHXXO;
-using tgXrJjPmus85l2yimB;
+using SecsTimers;
 
 namespace SecsSession
 {

@@ -8,7 +8,7 @@ using Callbacks;
 using Ralvelix.RenraTec;
 using Messages;
 using ResourceCrypto;
-using TimerKind = tgXrJjPmus85l2yimB.TimerKind;
+using SecsTimers;
 
 namespace SecsTransactionTimeouts
 {

@@ -8,7 +8,7 @@ namespace SecsTransport
     using System.Runtime.CompilerServices;
     using Ralvelix.RenraTec;
     using System.Threading;
-    using XljtVSQNCwSWHK4Rcf;
+    using SecsHsmsClient;
     using ResourceCrypto;
     using ArrayEncoding;
     using HexEncoding;

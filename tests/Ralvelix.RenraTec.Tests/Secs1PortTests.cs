@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Threading;
 using BackgroundWorkers;
 using Buffering;
-using MacQ8EgitMAtcHJ40yM;
+using SecsSession;
 using Messaging;
 using Ralvelix.RenraTec;
 using SecsSerialDriver;

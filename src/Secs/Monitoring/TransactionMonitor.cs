@@ -6,7 +6,7 @@ using Serilog;
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using tgXrJjPmus85l2yimB;
+using SecsTimers;
 
 namespace Secs.Monitoring
 {

@@ -1,4 +1,4 @@
-namespace lGtN6VXmAXkRugHXXO
+namespace SecsSerialDriver
 {
     /// <summary>
     /// SECS-I line states. Sending, Connecting and LineBid are one state: MessageSender claims it

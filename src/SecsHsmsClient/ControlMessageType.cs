@@ -1,4 +1,4 @@
-namespace XljtVSQNCwSWHK4Rcf
+namespace SecsHsmsClient
 {
     /// <summary>
     /// HSMS control message types, the SType byte of the header (SEMI E37).

@@ -13,7 +13,7 @@ using ResourceCrypto;
 using SecsErrors;
 using SecsTransactionTimeouts;
 
-namespace SecsTransport2
+namespace SecsTransport
 {
     /// <summary>
     /// Receives SECS messages from a network stream

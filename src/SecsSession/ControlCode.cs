@@ -1,4 +1,4 @@
-namespace iALNib2irYu9MPj9Ey
+namespace SecsSession
 {
     /// <summary>
     /// SECS-I line control characters (SEMI E4).

@@ -1,4 +1,4 @@
-namespace tgXrJjPmus85l2yimB
+namespace SecsTimers
 {
     /// <summary>
     /// The protocol timers. Primary, Secondary, ReplyTimeout and Expiry are the SECS-I names of

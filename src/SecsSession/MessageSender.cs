@@ -2,17 +2,16 @@ using ArrayEncoding;
 using BackgroundWorkers;
 using Buffering;
 using Ralvelix.RenraTec;
-using lGtN6VXmAXkRugHXXO;
+using SecsSerialDriver;
 using Messaging;
 using ResourceCrypto;
-using SecsSerialDriver;
 using Serilog;
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using tgXrJjPmus85l2yimB;
+using SecsTimers;
 
-namespace MacQ8EgitMAtcHJ40yM
+namespace SecsSession
 {
     /// <summary>
     /// Background task that sends queued messages one at a time. A message is encoded and split
