@@ -7,7 +7,7 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Linq;
 
-internal class TransactionStore : LicenseProtocol.SECSLibrary
+internal class TransactionStore : Ralvelix.RenraTec.SECSLibrary
 {
     private readonly Dictionary<string, Ralvelix.RenraTec.SECSTransaction> transactions;
     /// <summary>

@@ -15,7 +15,7 @@ namespace MessageHandlers
     /// items to and from XML. The file and single-transaction text use the same transaction element
     /// layout.
     /// </summary>
-    internal class XmlSecsTransactionStore : LicenseProtocol.SECSLibrary
+    internal class XmlSecsTransactionStore : SECSLibrary
     {
         #region Field
 

@@ -7,7 +7,6 @@ using BackgroundWorkers;
 using Ralvelix.RenraTec;
 using SecsErrors;
 using ResourceCrypto;
-using LicenseProtocol;
 namespace SecsConversationMonitoring
 {
     /// <summary>

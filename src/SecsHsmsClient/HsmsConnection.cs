@@ -19,7 +19,6 @@ using SecsMessaging;
 using SecsTransactionTimeouts;
 using SecsTransport;
 using Serilog.Core;
-using LicenseProtocol;
 using SecsTimers;
 using SecsConnection;
 

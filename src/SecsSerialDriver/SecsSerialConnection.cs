@@ -12,7 +12,6 @@ using System;
 using System.IO;
 using System.IO.Ports;
 using System.Threading;
-using LicenseProtocol;
 using SecsTimers;
 
 namespace SecsSerialDriver

@@ -14,7 +14,7 @@ namespace SecsXmlStorage
     /// Message library kept as a list in load order. Lookups hand out deep copies, so callers
     /// cannot alter stored definitions through them.
     /// </summary>
-    internal class XmlTransactionStore : LicenseProtocol.SECSLibrary
+    internal class XmlTransactionStore : SECSLibrary
     {
 
         //=========泛型

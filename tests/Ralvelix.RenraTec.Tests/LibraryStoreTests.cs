@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using LicenseProtocol;
 using MessageHandlers;
 using Ralvelix.RenraTec;
 using SecsXmlStorage;

@@ -1,4 +1,3 @@
-using LicenseProtocol;
 
 namespace Ralvelix.RenraTec
 {

@@ -1,6 +1,5 @@
 using System;
 using Devices;
-using LicenseProtocol;
 using Logging;
 using SecsConversationMonitoring;
 using SecsHsmsClient;

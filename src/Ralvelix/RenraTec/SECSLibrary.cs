@@ -1,10 +1,9 @@
-using Ralvelix.RenraTec;
 using System.Collections.Generic;
 using System.Xml.Linq;
 using SecsXmlStorage;
 using MessageHandlers;
 
-namespace LicenseProtocol
+namespace Ralvelix.RenraTec
 {
     public abstract class SECSLibrary
     {
