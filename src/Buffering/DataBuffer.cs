@@ -11,24 +11,24 @@ namespace Buffering
         /// Memory&lt;byte&gt; is a view, so each setter stores the caller's memory rather than a
         /// copy.
         /// </summary>
-        private Memory<byte> DataHeader;
+        private Memory<byte> ChecksumBuffer;
         private Memory<byte> DataItemBuffer;
-        private Memory<byte> DataChannel;
-        private bool IsInsertSTXETX;
+        private Memory<byte> HeaderBuffer;
+        private bool IsControlMessage;
         private int ActualLength;
 
-        public Memory<byte> GetHeader()
+        public Memory<byte> GetChecksum()
         {
-            return DataHeader;
+            return ChecksumBuffer;
         }
 
-        public void SetHeader(Memory<byte> s)
+        public void SetChecksum(Memory<byte> s)
         {
-            DataHeader = s;
+            ChecksumBuffer = s;
         }
 
         /// <summary>
-        /// Header, data item and trailer are held separately; nothing here joins them or checks
+        /// Header, data item and checksum are held separately; nothing here joins them or checks
         /// their lengths.
         /// </summary>
         public Memory<byte> DataItem
@@ -43,32 +43,32 @@ namespace Buffering
             }
         }
 
-        public Memory<byte> GetTrailer()
+        public Memory<byte> GetHeader()
         {
-            return DataChannel;
+            return HeaderBuffer;
         }
 
-        public void SetTrailer(Memory<byte> s)
+        public void SetHeader(Memory<byte> s)
         {
-            DataChannel = s;
+            HeaderBuffer = s;
         }
 
-        public bool GetIsFinal()
+        public bool GetIsControlMessage()
         {
-            return IsInsertSTXETX;
+            return IsControlMessage;
         }
 
-        public void SetIsFinal(bool s)
+        public void SetIsControlMessage(bool s)
         {
-            IsInsertSTXETX = s;
+            IsControlMessage = s;
         }
 
-        public int GetSequenceNumber()
+        public int GetLength()
         {
             return ActualLength;
         }
 
-        public void SetSequenceNumber(int s)
+        public void SetLength(int s)
         {
             ActualLength = s;
         }

@@ -737,13 +737,13 @@ namespace SecsHsmsClient
 			}
 			// In the 10-byte HSMS header, bytes 6..9 carry the system bytes, byte 5 the session
 			// type (0 for a data message) and byte 3 the select status.
-			Memory<byte> slice = buffer.GetTrailer().Slice(6, 4);
+			Memory<byte> slice = buffer.GetHeader().Slice(6, 4);
 			long systemBytes = ByteConverter.ReadFirstUInt32(slice.Span);
-			byte sessionType = buffer.GetTrailer().Span[5];
+			byte sessionType = buffer.GetHeader().Span[5];
 			if (sessionType == 0)
 			{
 				this.logger.Debug(ResourceDecryptor.GetResourceString(7860));
-				buffer.SetIsFinal(false);
+				buffer.SetIsControlMessage(false);
 				this.messageProcessor.EnqueueMessage(buffer);
 				return;
 			}
@@ -752,12 +752,12 @@ namespace SecsHsmsClient
 				this.logger.Debug(ResourceDecryptor.GetResourceString(7946));
 				lock (this.syncRoot)
 				{
-					buffer.SetIsFinal(true);
+					buffer.SetIsControlMessage(true);
 					switch ((ControlMessageType)sessionType)
 					{
 					case ControlMessageType.SELECT_REQ:
 						this.timeoutMonitor.StopLinkTimer();
-						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8024), HexConverter.MemoryToHex(buffer.GetTrailer())));
+						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8024), HexConverter.MemoryToHex(buffer.GetHeader())));
 						// A select request on a link already SELECTED is answered with status 1
 						// and changes no state. Otherwise status 0 is sent and the link becomes
 						// selected. Both responses reuse the request's system bytes so the peer
@@ -774,28 +774,28 @@ namespace SecsHsmsClient
 						// A non-zero status in byte 3 leaves the link NOT_SELECTED and raises no
 						// event.
 						this.timeoutMonitor.StopControlTimer();
-						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8072), HexConverter.MemoryToHex(buffer.GetTrailer())));
-						this.HandleSelectResponse(buffer.GetTrailer().Span[3]);
+						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8072), HexConverter.MemoryToHex(buffer.GetHeader())));
+						this.HandleSelectResponse(buffer.GetHeader().Span[3]);
 						break;
 					case ControlMessageType.DESELECT_REQ:
-						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8120), HexConverter.MemoryToHex(buffer.GetTrailer())));
+						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8120), HexConverter.MemoryToHex(buffer.GetHeader())));
 						// Deselect drops back to NOT_SELECTED but keeps the TCP link open.
 						this.ChangeState(ConnectionState.NOT_SELECTED);
 						this.writer.WriteControlMessage(systemBytes, 0, ControlMessageType.DESELECT_RSP, 255, 255);
 						break;
 					case ControlMessageType.LINKTEST_REQ:
-						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8172), HexConverter.MemoryToHex(buffer.GetTrailer())));
+						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8172), HexConverter.MemoryToHex(buffer.GetHeader())));
 						this.writer.WriteControlMessage(systemBytes, 0, ControlMessageType.LINKTEST_RSP, 255, 255);
 						break;
 					case ControlMessageType.LINKTEST_RSP:
 						this.timeoutMonitor.StopControlTimer();
-						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8224), HexConverter.MemoryToHex(buffer.GetTrailer())));
+						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8224), HexConverter.MemoryToHex(buffer.GetHeader())));
 						break;
 					case ControlMessageType.REJECT_REQ:
-						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8276), HexConverter.MemoryToHex(buffer.GetTrailer())));
+						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8276), HexConverter.MemoryToHex(buffer.GetHeader())));
 						break;
 					case ControlMessageType.SEPARATE_REQ:
-						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8324), HexConverter.MemoryToHex(buffer.GetTrailer())));
+						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8324), HexConverter.MemoryToHex(buffer.GetHeader())));
 						// A separate request gets no response; the link is closed at once.
 						this.OnDisconnect(ResourceDecryptor.GetResourceString(8376));
 						break;

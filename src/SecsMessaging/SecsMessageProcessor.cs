@@ -63,9 +63,9 @@ namespace SecsMessaging
         {
             try
             {
-                SECSMessage message = SecsDecoder.DecodeHeader(s.GetTrailer().Span);
+                SECSMessage message = SecsDecoder.DecodeHeader(s.GetHeader().Span);
                 message.Root = SecsDecoder.DecodeItem(s.DataItem.Span);
-                message.SetBodyBytes(s.GetTrailer().ToArray());
+                message.SetBodyBytes(s.GetHeader().ToArray());
                 // Listeners run on the worker thread, and an exception thrown by a listener is
                 // caught below and reported as a parse error too.
                 OnReceivedMessage?.Invoke(message);

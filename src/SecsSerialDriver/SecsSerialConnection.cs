@@ -310,9 +310,9 @@ namespace SecsSerialDriver
         internal void SendBlock()
         {
             SECSMessage msgbackup = m_sender.GetCurrentMessage();
-            byte header = (byte)m_sender.GetCurrentBlock().GetSequenceNumber();
+            byte length = (byte)m_sender.GetCurrentBlock().GetLength();
 
-            byte[] strm = m_sender.GetCurrentBlock().GetTrailer().ToArray();
+            byte[] header = m_sender.GetCurrentBlock().GetHeader().ToArray();
 
 
             byte[] dataItem = null;
@@ -320,24 +320,24 @@ namespace SecsSerialDriver
             {
                 dataItem = m_sender.GetCurrentBlock().DataItem.ToArray();
             }
-            byte[] systembytes = m_sender.GetCurrentBlock().GetHeader().ToArray();
-            int send_len = 1 + strm.Length + systembytes.Length;
+            byte[] checksum = m_sender.GetCurrentBlock().GetChecksum().ToArray();
+            int send_len = 1 + header.Length + checksum.Length;
             if (dataItem != null)
             {
                 send_len = send_len + dataItem.Length;
             }
             byte[] send_text = new byte[send_len];
-            send_text[0] = header;
+            send_text[0] = length;
 
-            strm.CopyTo(send_text, 1);
-            int index = 1 + strm.Length;
+            header.CopyTo(send_text, 1);
+            int index = 1 + header.Length;
             if (dataItem != null)
             {
                 dataItem.CopyTo(send_text, index);
                 index = index + dataItem.Length;
             }
 
-            systembytes.CopyTo(send_text, index);
+            checksum.CopyTo(send_text, index);
 
             m_port.Write(send_text, 0, send_len);
 
@@ -346,10 +346,10 @@ namespace SecsSerialDriver
                 msgbackup.Function,
                 msgbackup.WBit ? ResourceDecryptor.GetResourceString(10956) : "",
                 msgbackup.SystemBytes,
-                m_sender.GetCurrentBlock().GetSequenceNumber(),
-                HexConverter.MemoryToHex(m_sender.GetCurrentBlock().GetTrailer()),
+                m_sender.GetCurrentBlock().GetLength(),
+                HexConverter.MemoryToHex(m_sender.GetCurrentBlock().GetHeader()),
                 HexConverter.MemoryToHex(m_sender.GetCurrentBlock().DataItem),
-                HexConverter.MemoryToHex(m_sender.GetCurrentBlock().GetHeader())
+                HexConverter.MemoryToHex(m_sender.GetCurrentBlock().GetChecksum())
                 ));
 
         }

@@ -176,7 +176,7 @@ namespace SecsSession
 
         /// <summary>
         /// Blocks are built from the bytes after the first 14. Each carries the 10 bytes at offsets
-        /// 4–13 as its trailer, followed by up to 244 data bytes. For a 500-byte input, (500 − 14 −
+        /// 4–13 as its header, followed by up to 244 data bytes. For a 500-byte input, (500 − 14 −
         /// 1) / 244 = 1 full block, and the last block gets the remaining 242 bytes.
         /// </summary>
         private Queue<DataBuffer> SplitIntoBlocks(byte[] encoded)
@@ -191,18 +191,18 @@ namespace SecsSession
             {
                 checksum = 0;
                 DataBuffer newBlock = new DataBuffer();
-                // 254 is the 10 trailer bytes plus 244 data bytes, matching lastDataLength + 10
+                // 254 is the 10 header bytes plus 244 data bytes, matching lastDataLength + 10
                 // for the last block.
-                newBlock.SetSequenceNumber(254);
-                newBlock.SetIsFinal(false);
+                newBlock.SetLength(254);
+                newBlock.SetIsControlMessage(false);
                 DataBuffer block = newBlock;
                 byte[] header = new byte[10];
                 Array.Copy(encoded, 4, header, 0, 10);
                 byte[] data = new byte[244];
                 Array.Copy(encoded, 14 + i * 244, data, 0, 244);
-                // Byte 5 of each trailer copy is overwritten with a 1-based block index.
+                // Byte 5 of each header copy is overwritten with a 1-based block index.
                 header[5] = (byte)(i + 1);
-                block.SetTrailer(header);
+                block.SetHeader(header);
                 block.DataItem = data;
                 for (int j = 0; j < header.Length; j++)
                 {
@@ -212,12 +212,12 @@ namespace SecsSession
                 {
                     checksum += data[k] & 0xFF;
                 }
-                // The checksum is the plain sum of trailer and data bytes, and only its low 16
+                // The checksum is the plain sum of header and data bytes, and only its low 16
                 // bits are kept. The largest sum, 254 × 255 = 64770, fits without truncation.
                 byte[] checksumBytes = ArrayToBytesEncoder.IntToBigEndianBytes(checksum, 4);
                 byte[] checksumField = new byte[2];
                 Array.Copy(checksumBytes, 2, checksumField, 0, 2);
-                block.SetHeader(checksumField);
+                block.SetChecksum(checksumField);
                 queue.Enqueue(block);
             }
             checksum = 0;
@@ -225,14 +225,14 @@ namespace SecsSession
             DataBuffer lastBlock = new DataBuffer();
             byte[] lastHeader = new byte[10];
             Array.Copy(encoded, 4, lastHeader, 0, 10);
-            // Only the last block's trailer has byte 4 set to 128.
+            // Only the last block's header has byte 4 set to 128.
             lastHeader[4] = 128;
             lastHeader[5] = (byte)(fullBlockCount + 1);
             byte[] lastData = new byte[encoded.Length - 14 - fullBlockCount * 244];
             Array.Copy(encoded, 14 + fullBlockCount * 244, lastData, 0, lastData.Length);
-            lastBlock.SetSequenceNumber(lastDataLength + 10);
-            lastBlock.SetIsFinal(false);
-            lastBlock.SetTrailer(lastHeader);
+            lastBlock.SetLength(lastDataLength + 10);
+            lastBlock.SetIsControlMessage(false);
+            lastBlock.SetHeader(lastHeader);
             lastBlock.DataItem = lastData;
             for (int l = 0; l < lastHeader.Length; l++)
             {
@@ -245,7 +245,7 @@ namespace SecsSession
             byte[] lastChecksumBytes = ArrayToBytesEncoder.IntToBigEndianBytes(checksum, 4);
             byte[] lastChecksumField = new byte[2];
             Array.Copy(lastChecksumBytes, 2, lastChecksumField, 0, 2);
-            lastBlock.SetHeader(lastChecksumField);
+            lastBlock.SetChecksum(lastChecksumField);
             queue.Enqueue(lastBlock);
             return queue;
         }

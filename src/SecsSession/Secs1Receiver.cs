@@ -413,9 +413,9 @@ namespace SecsSession
                     if (a2 == 0) //0 means more blocks follow, 80 means last block
                     {
                         _s1Chunk = new DataBuffer();
-                        _s1Chunk.SetTrailer(bMessageHeader);
+                        _s1Chunk.SetHeader(bMessageHeader);
                         _s1Chunk.DataItem = bMessageTxt;
-                        _s1Chunk.SetHeader(bytess2);
+                        _s1Chunk.SetChecksum(bytess2);
                         _blocks.Add(_s1Chunk);
                         Logger.Debug("put block to chunklist, header first");
                         _port.ApplyControlState(TimerKind.T4);

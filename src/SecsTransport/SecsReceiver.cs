@@ -108,16 +108,13 @@ namespace SecsTransport
         /// </summary>
         public DataBuffer ParseMessage(Memory<byte> s)
         {
-            var buffer = new DataBuffer();
-            buffer.SetSequenceNumber(s.Length);
+            var message = new DataBuffer();
+            message.SetLength(s.Length);
 
-            buffer.SetTrailer(new byte[10]);
+            message.SetHeader(s.Slice(0, 10));
+            message.DataItem = s.Slice(10, message.GetLength() - 10);
 
-            var message = buffer;
-            message.SetTrailer(s.Slice(0, 10));
-            message.DataItem = s.Slice(10, message.GetSequenceNumber() - 10);
-
-            var headerHex = HexConverter.MemoryToHex(message.GetTrailer());
+            var headerHex = HexConverter.MemoryToHex(message.GetHeader());
             Logger.Information(ResourceDecryptor.GetResourceString(8590) + headerHex);
             if (message.DataItem.Length > 0)
             {

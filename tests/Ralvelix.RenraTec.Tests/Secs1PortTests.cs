@@ -234,10 +234,10 @@ namespace Ralvelix.RenraTec.Tests
             int[] dataLengths = { 244, 244, 115 };
             for (int i = 0; i < blocks.Count; i++)
             {
-                byte[] header = blocks[i].GetTrailer().ToArray();
+                byte[] header = blocks[i].GetHeader().ToArray();
                 byte[] data = blocks[i].DataItem.ToArray();
                 Assert.Equal(dataLengths[i], data.Length);
-                Assert.Equal(dataLengths[i] + 10, blocks[i].GetSequenceNumber());
+                Assert.Equal(dataLengths[i] + 10, blocks[i].GetLength());
                 Assert.Equal(i + 1, header[5]);
                 Assert.Equal(i == blocks.Count - 1 ? 0x80 : 0, header[4] & 0x80);
                 Assert.Equal(new byte[] { 1, 2, 3, 4 }, header[6..10]);
@@ -245,7 +245,7 @@ namespace Ralvelix.RenraTec.Tests
                 int sum = 0;
                 foreach (byte b in header) sum += b;
                 foreach (byte b in data) sum += b;
-                Assert.Equal(new byte[] { (byte)(sum >> 8), (byte)sum }, blocks[i].GetHeader().ToArray());
+                Assert.Equal(new byte[] { (byte)(sum >> 8), (byte)sum }, blocks[i].GetChecksum().ToArray());
             }
         }
     }
