@@ -101,7 +101,7 @@ namespace Messaging
             header[8] = tmp[2];
             header[9] = tmp[3];
 
-            _message?.SetBodyBytes(header);
+            _message?.SetHeaderBytes(header);
 
             WriteBytes(header);
         }

@@ -84,7 +84,7 @@ namespace SecsConversationMonitoring
                 {
                     // On a T3 reply timeout, S9F9 carries the request's header and the event still
                     // counts as handled.
-                    SendS9(9, transaction.Primary.GetBodyBytes());
+                    SendS9(9, transaction.Primary.GetHeaderBytes());
                     return true;
                 }
                 else
@@ -106,7 +106,7 @@ namespace SecsConversationMonitoring
             if (eventType == SECSEventType.PrimaryRcvd && transaction != null && transaction.Primary != null
                 && transaction.Primary.GetDeviceId() != port.DeviceID)
             {
-                SendS9(1, transaction.Primary.GetBodyBytes());
+                SendS9(1, transaction.Primary.GetHeaderBytes());
                 port.RaiseEvent(SECSEventType.Error, transaction, SECSErrors
                     .UnrecognizedDeviceID,
                     SecsErrorMessages.GetMessage(SECSErrors.UnrecognizedDeviceID));
@@ -115,7 +115,7 @@ namespace SecsConversationMonitoring
             else if (eventType == SECSEventType.SecondaryRcvd && transaction != null && transaction.Secondary != null
                 && transaction.Secondary.GetDeviceId() != port.DeviceID)
             {
-                SendS9(1, transaction.Secondary.GetBodyBytes());
+                SendS9(1, transaction.Secondary.GetHeaderBytes());
                 port.RaiseEvent(SECSEventType.Error, transaction, SECSErrors
                     .UnrecognizedDeviceID,
                     SecsErrorMessages.GetMessage(SECSErrors.UnrecognizedDeviceID));
@@ -145,21 +145,21 @@ namespace SecsConversationMonitoring
             {
                 if (port.Library.HasTransaction(message.Stream) == false)
                 {
-                    SendS9(3, message.GetBodyBytes());
+                    SendS9(3, message.GetHeaderBytes());
                     port.RaiseEvent(SECSEventType.Error, transaction, SECSErrors.UnrecognizedStreamType,
                         SecsErrorMessages.GetMessage(SECSErrors.UnrecognizedStreamType));
                     return false;
                 }
                 else if (port.Library.HasTransactionRange(message.Stream, message.Function) == false)
                 {
-                    SendS9(5, message.GetBodyBytes());
+                    SendS9(5, message.GetHeaderBytes());
                     port.RaiseEvent(SECSEventType.Error, transaction, SECSErrors
                         .UnrecognizedFunctionType, SecsErrorMessages.GetMessage(SECSErrors.UnrecognizedFunctionType));
                     return false;
                 }
                 else if (message.FormatOK == false)
                 {
-                    SendS9(7, message.GetBodyBytes());
+                    SendS9(7, message.GetHeaderBytes());
                     port.RaiseEvent(SECSEventType.Error, transaction, SECSErrors
                         .IllegalData, SecsErrorMessages.GetMessage(SECSErrors.IllegalData));
                     return false;

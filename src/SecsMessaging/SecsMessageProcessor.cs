@@ -65,7 +65,7 @@ namespace SecsMessaging
             {
                 SECSMessage message = SecsDecoder.DecodeHeader(s.GetHeader().Span);
                 message.Root = SecsDecoder.DecodeItem(s.DataItem.Span);
-                message.SetBodyBytes(s.GetHeader().ToArray());
+                message.SetHeaderBytes(s.GetHeader().ToArray());
                 // Listeners run on the worker thread, and an exception thrown by a listener is
                 // caught below and reported as a parse error too.
                 OnReceivedMessage?.Invoke(message);

@@ -260,7 +260,7 @@ namespace Ralvelix.RenraTec
         /// <summary>
         /// 获取消息原始字节。
         /// </summary>
-        internal Byte[] GetBodyBytes()
+        internal Byte[] GetHeaderBytes()
         {
             // Returns the stored array itself, not a copy. Changes made by the caller are seen by
             // this message and by any clone made from it.
@@ -270,7 +270,7 @@ namespace Ralvelix.RenraTec
         /// <summary>
         /// 设置消息原始字节。
         /// </summary>
-        internal void SetBodyBytes(Byte[] value)
+        internal void SetHeaderBytes(Byte[] value)
         {
             // Keeps the caller's array reference as given, and null is accepted.
             m_OrgHeadBytes = value;
