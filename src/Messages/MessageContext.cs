@@ -4,11 +4,12 @@ using SecsTimers;
 namespace Messages
 {
     /// <summary>
-    /// Pairs a message with a rootItem value; both fields stay unset until assigned.
+    /// Pairs the kind of an expired timer with its message, if any; both fields stay unset until
+    /// assigned.
     /// </summary>
     class MessageContext
     {
-        public TimerKind rootItem;
+        public TimerKind timer;
         public SECSMessage message;
     }
 }

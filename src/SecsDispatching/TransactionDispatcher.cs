@@ -187,9 +187,9 @@ namespace SecsDispatching
 					}
 					if (pending)
 					{
-						// The request is forwarded and removed before the abort check, so an abort
+						// The request is untracked and removed before the abort check, so an abort
 						// reply also closes the pending request.
-						_connection.ForwardSecondaryMessage(request);
+						_connection.UntrackPendingMessage(request);
 						lock (_pendingLock)
 						{
 							_pendingMessages.Remove(message.SystemBytes);

@@ -349,7 +349,7 @@ namespace SecsHsmsClient
 						this.pendingReplies.Remove(context.message.SystemBytes);
 					}
 				}
-				switch (context.rootItem)
+				switch (context.timer)
 				{
 				// T8, T7 and T6 expiries end the link; T5 only reports.
 				case TimerKind.T8:
@@ -398,11 +398,11 @@ namespace SecsHsmsClient
 					}
 					break;
 				}
-				// Each link test expiry sends a request and restarts the lifetime timer, so link
+				// Each link test expiry sends a request and restarts the link test timer, so link
 				// tests repeat for as long as the link is up.
 				case TimerKind.LINKTEST:
 					this.SendLinkTestRequest();
-					this.timeoutMonitor.StartLifetimeTimer();
+					this.timeoutMonitor.StartLinkTestTimer();
 					break;
 				}
 			}
@@ -468,7 +468,7 @@ namespace SecsHsmsClient
 					this.binaryWriter = new BinaryWriter(this.tcpClient.GetStream());
 					this.StartReceiver();
 					this.StartWriter();
-					this.timeoutMonitor.StartLifetimeTimer();
+					this.timeoutMonitor.StartLinkTestTimer();
 				}
 				// Only the active side sends the select request; the passive side waits for the
 				// peer's request.
@@ -512,7 +512,7 @@ namespace SecsHsmsClient
 						this.ChangeState(ConnectionState.DISCONNECTED);
 						this.StopReceiver();
 						this.StopWriter();
-						this.timeoutMonitor.StopLifetimeTimer();
+						this.timeoutMonitor.StopLinkTestTimer();
 						this.timeoutMonitor.StopControlTimer();
 						Thread.Sleep(20);
 						this.timeoutMonitor.ClearExpiredQueue();
@@ -643,7 +643,7 @@ namespace SecsHsmsClient
 			{
 				this.timeoutMonitor.RemoveTimedOutHandler(new CallbackDelegates.ParameterHandler(this.OnTimedOut));
 				this.timeoutMonitor.Stop();
-				this.timeoutMonitor.StopLifetimeTimer();
+				this.timeoutMonitor.StopLinkTestTimer();
 				this.timeoutMonitor.StopControlTimer();
 			}
 		}
@@ -756,7 +756,7 @@ namespace SecsHsmsClient
 					switch ((ControlMessageType)sessionType)
 					{
 					case ControlMessageType.SELECT_REQ:
-						this.timeoutMonitor.StopLinkTimer();
+						this.timeoutMonitor.StopNotSelectedTimer();
 						this.logger.Information(string.Format(ResourceDecryptor.GetResourceString(8024), HexConverter.MemoryToHex(buffer.GetHeader())));
 						// A select request on a link already SELECTED is answered with status 1
 						// and changes no state. Otherwise status 0 is sent and the link becomes

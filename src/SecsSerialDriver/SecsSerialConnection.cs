@@ -91,21 +91,21 @@ namespace SecsSerialDriver
         /// Handles a timer expiry. The pending message, when present, leaves the dispatcher before
         /// the handler runs. Any kind other than T1, T2 or T3 is treated as T4.
         /// </summary>
-        private void Halting(MessageContext s)
+        private void OnTimerExpired(MessageContext s)
         {
             if (s.message != null)
             {
                 m_dispatcher.RemovePendingMessage(s.message);
             }
-            if (s.rootItem == TimerKind.T2)
+            if (s.timer == TimerKind.T2)
             {
                 HandleT2Timeout();
             }
-            else if (s.rootItem == TimerKind.T3)
+            else if (s.timer == TimerKind.T3)
             {
                 HandleT3Timeout(s);
             }
-            else if (s.rootItem == TimerKind.T1)
+            else if (s.timer == TimerKind.T1)
             {
                 HandleT1Timeout();
             }
@@ -124,8 +124,8 @@ namespace SecsSerialDriver
         {
             // After a failed Start there is no receiver, and no port when it could not be built.
             m_receiver?.Stop();
-            m_monitor.RemoveMessageReceived(new TransactionMonitor.MessageReceivedHandler(Halting));
-            m_dispatcher.RemoveEventOccurred(new SecsEventHandler(Give));
+            m_monitor.RemoveMessageReceived(new TransactionMonitor.MessageReceivedHandler(OnTimerExpired));
+            m_dispatcher.RemoveEventOccurred(new SecsEventHandler(RaiseEvent));
 
             m_sender.Stop();
             m_monitor.Stop();
@@ -140,11 +140,11 @@ namespace SecsSerialDriver
         internal void Start()
         {
             m_monitor = new TransactionMonitor(GetParameters().T1, GetParameters().T2, GetParameters().T3, GetParameters().T4, GetParameters().SerialPort);
-            m_monitor.AddMessageReceived(new TransactionMonitor.MessageReceivedHandler(Halting));
+            m_monitor.AddMessageReceived(new TransactionMonitor.MessageReceivedHandler(OnTimerExpired));
             m_monitor.SetLogger(GetLogger());
 
             m_dispatcher = new TransactionDispatcher(GetParameters().SerialPort, this);
-            m_dispatcher.AddEventOccurred(new SecsEventHandler(Give));
+            m_dispatcher.AddEventOccurred(new SecsEventHandler(RaiseEvent));
             m_dispatcher.SetLogger(GetLogger());
 
             m_sender = new MessageSender(GetParameters().SerialPort, this);
@@ -168,7 +168,7 @@ namespace SecsSerialDriver
                 p.EventType = SECSEventType.HSMSConnected;
                 p.Error = SECSErrors.None;
                 p.Details = "";
-                Give(p.EventType, null, p.Error, p.Details);
+                RaiseEvent(p.EventType, null, p.Error, p.Details);
             }
             catch (Exception e)
             {
@@ -176,7 +176,7 @@ namespace SecsSerialDriver
                 p.EventType = SECSEventType.Error;
                 p.Error = SECSErrors.PortNotOpen;
                 p.Details = ResourceDecryptor.GetResourceString(11826);
-                Give(p.EventType, null, p.Error, p.Details);
+                RaiseEvent(p.EventType, null, p.Error, p.Details);
                 // The workers started above and the port are released before the failure is
                 // passed on.
                 m_sender.Stop();
@@ -200,7 +200,7 @@ namespace SecsSerialDriver
         /// <summary>
         /// With no subscribers the event is dropped.
         /// </summary>
-        private void Give(
+        private void RaiseEvent(
            SECSEventType eventtype,
            SECSTransaction trans,
            SECSErrors err
@@ -217,57 +217,57 @@ namespace SecsSerialDriver
         /// Only T1, T2 and T4 have timers started here; any other kind throws. T3 is tracked per
         /// message through TrackPendingMessage.
         /// </summary>
-        internal void ApplyControlState(TimerKind t3TimeoutFlag)
+        internal void StartTimer(TimerKind timer)
         {
-            if (t3TimeoutFlag == TimerKind.T1)
+            if (timer == TimerKind.T1)
             {
-                m_monitor.StartPrimaryTimer();
+                m_monitor.StartT1Timer();
             }
-            else if (t3TimeoutFlag == TimerKind.T2)
+            else if (timer == TimerKind.T2)
             {
-                m_monitor.StartSecondaryTimer();
+                m_monitor.StartT2Timer();
             }
-            else if (t3TimeoutFlag == TimerKind.T4)
+            else if (timer == TimerKind.T4)
             {
-                m_monitor.StartExpiryTimer();
+                m_monitor.StartT4Timer();
             }
             else
             {
                 throw new ArgumentException(
-                    string.Format(ResourceDecryptor.GetResourceString(11860), t3TimeoutFlag));
+                    string.Format(ResourceDecryptor.GetResourceString(11860), timer));
             }
         }
 
-        internal void SendPrimaryMessage(SECSMessage msg)
+        internal void TrackPendingMessage(SECSMessage msg)
         {
             m_monitor.TrackPendingMessage(msg);
         }
 
         /// <summary>
-        /// Counterpart of ApplyControlState, with the same accepted kinds.
+        /// Counterpart of StartTimer, with the same accepted kinds.
         /// </summary>
-        internal void ApplyProtocolState(TimerKind t3TimeoutFlag)
+        internal void StopTimer(TimerKind timer)
         {
-            if (t3TimeoutFlag == TimerKind.T1)
+            if (timer == TimerKind.T1)
             {
-                m_monitor.StopPrimaryTimer();
+                m_monitor.StopT1Timer();
             }
-            else if (t3TimeoutFlag == TimerKind.T2)
+            else if (timer == TimerKind.T2)
             {
-                m_monitor.StopSecondaryTimer();
+                m_monitor.StopT2Timer();
             }
-            else if (t3TimeoutFlag == TimerKind.T4)
+            else if (timer == TimerKind.T4)
             {
-                m_monitor.StopExpiryTimer();
+                m_monitor.StopT4Timer();
             }
             else
             {
                 throw new ArgumentException(
-                    string.Format(ResourceDecryptor.GetResourceString(11860), t3TimeoutFlag));
+                    string.Format(ResourceDecryptor.GetResourceString(11860), timer));
             }
         }
 
-        internal void ForwardSecondaryMessage(SECSMessage msg)
+        internal void UntrackPendingMessage(SECSMessage msg)
         {
             m_monitor.UntrackPendingMessage(msg);
         }
@@ -281,7 +281,7 @@ namespace SecsSerialDriver
             m_port.Write(enq, 0, 1);
             m_logger.Information(ResourceDecryptor.GetResourceString(11966));
 
-            ApplyControlState(TimerKind.T2);
+            StartTimer(TimerKind.T2);
         }
 
         internal void SendEot()
@@ -289,7 +289,7 @@ namespace SecsSerialDriver
             byte[] eot = new byte[1] { 0x04 };
             m_port.Write(eot, 0, 1);
             m_logger.Information(ResourceDecryptor.GetResourceString(12000));
-            ApplyControlState(TimerKind.T2);
+            StartTimer(TimerKind.T2);
         }
 
         /// <summary>
@@ -399,7 +399,7 @@ namespace SecsSerialDriver
         /// </summary>
         private void HandleT1Timeout()
         {
-            ApplyProtocolState(TimerKind.T1);
+            StopTimer(TimerKind.T1);
             if (m_state == ConnectionState.Busy || m_state == ConnectionState.Receiving)
             {
                 m_receiver.ClearReceiveBuffer();
@@ -422,7 +422,7 @@ namespace SecsSerialDriver
         /// </summary>
         private void HandleT2Timeout()
         {
-            ApplyProtocolState(TimerKind.T2);
+            StopTimer(TimerKind.T2);
             if (m_state == ConnectionState.LineBid || m_state == ConnectionState.Busy)
             {
                 if (m_sender.GetRetryCount() > 0)
@@ -482,7 +482,7 @@ namespace SecsSerialDriver
         {
             if (s.message != null)
             {
-                ForwardSecondaryMessage(s.message);
+                UntrackPendingMessage(s.message);
             }
             m_logger.Debug(ResourceDecryptor.GetResourceString(12974));
             m_dispatcher.EnqueueEvent(SECSEventType.Error, s.message?.Transaction, SECSErrors.T3TimeOut);
@@ -514,7 +514,7 @@ namespace SecsSerialDriver
             if (msg.WBit)
             {
                 m_dispatcher.AddPendingMessage(msg);
-                SendPrimaryMessage(msg);
+                TrackPendingMessage(msg);
             }
             m_sender.QueueMessage(msg);
         }

@@ -79,10 +79,10 @@ namespace SecsSession
                             {
                                 Thread.Sleep(50);
                             }
-                            // The secondary protocol state is applied and the enquiry is sent only
+                            // T2 is stopped and the enquiry is sent only
                             // after the state is claimed, and the retry budget is reset from the
                             // connection parameters for each new message.
-                            connection.ApplyProtocolState(TimerKind.Secondary);
+                            connection.StopTimer(TimerKind.T2);
                             connection.SendEnq();
                             SetRetryCount(connection.GetParameters().RetryCount);
 

@@ -210,10 +210,10 @@ namespace SecsSession
                     // waits for ACK.
                     if (_port.CompareAndSetState(ConnectionState.Connecting, ConnectionState.Sending) == 0)
                     {
-                        _port.ApplyProtocolState(TimerKind.T2);
+                        _port.StopTimer(TimerKind.T2);
                         _port.SendBlock();
                         _port.CompareAndSetState(ConnectionState.Sending, ConnectionState.WaitAck);
-                        _port.ApplyControlState(TimerKind.T2);
+                        _port.StartTimer(TimerKind.T2);
                         return;
                     }
                     Logger.Debug("got EOT, but state already changed, ignored");
@@ -259,7 +259,7 @@ namespace SecsSession
             {
                 if (s == ControlCode.ACK)
                 {
-                    _port.ApplyProtocolState(TimerKind.T2);
+                    _port.StopTimer(TimerKind.T2);
                     // When blocks are still pending, the next one becomes current. The state then
                     // steps WaitAck, Idle, Connecting, because each CompareAndSetState only moves
                     // from its expected state. The retry count is reset for every block.
@@ -288,7 +288,7 @@ namespace SecsSession
                 }
                 else if (s == ControlCode.NAK)
                 {
-                    _port.ApplyProtocolState(TimerKind.T2);
+                    _port.StopTimer(TimerKind.T2);
                     // Each NAK received while the count is above zero resends and decrements the
                     // count, so a count of n allows n resends before RcvdNAK is raised.
                     if (_sender.GetRetryCount() > 0)
@@ -328,7 +328,7 @@ namespace SecsSession
                     // holds the block length. The length counts the header and text but neither
                     // itself nor the checksum.
                     _curLen = this._mBUFF[0];
-                    _port.ApplyProtocolState(TimerKind.T2);
+                    _port.StopTimer(TimerKind.T2);
                     // The 10-byte header sets the lower bound. Out-of-range lengths are dropped,
                     // and the state moves to WaitAck.
                     if (_curLen < 10 || _curLen > 254)
@@ -336,13 +336,13 @@ namespace SecsSession
                         Logger.Debug("Message size[{Size}] is out of range, reject", _curLen);
                         ClearReceiveBuffer();
                         _port.CompareAndSetState(ConnectionState.Receiving, ConnectionState.WaitAck);
-                        _port.ApplyControlState(TimerKind.T1);
+                        _port.StartTimer(TimerKind.T1);
                         return;
                     }
                 }
                 else
                 {
-                    _port.ApplyProtocolState(TimerKind.T1);
+                    _port.StopTimer(TimerKind.T1);
                 }
                 byte[] data = this._mBUFF.ToArray();
 
@@ -399,7 +399,7 @@ namespace SecsSession
                     // here.
                     if (_blocks.Count > 0)
                     {
-                        _port.ApplyProtocolState(TimerKind.T4);
+                        _port.StopTimer(TimerKind.T4);
                     }
                     // The state returns to Idle before ACK goes out, so the sender's ENQ for its
                     // next block passes the Idle check in details.
@@ -418,7 +418,7 @@ namespace SecsSession
                         _s1Chunk.SetChecksum(bytess2);
                         _blocks.Add(_s1Chunk);
                         Logger.Debug("put block to chunklist, header first");
-                        _port.ApplyControlState(TimerKind.T4);
+                        _port.StartTimer(TimerKind.T4);
                         return;
                     }
 
@@ -462,7 +462,7 @@ namespace SecsSession
                     return;
                     #endregion
                 }
-                _port.ApplyControlState(TimerKind.T1);
+                _port.StartTimer(TimerKind.T1);
                 return;
             }
             
@@ -470,9 +470,9 @@ namespace SecsSession
             // and dropped.
             if (_port.GetConnectionState() == ConnectionState.WaitAck)
             {
-                _port.ApplyProtocolState(TimerKind.T1);
+                _port.StopTimer(TimerKind.T1);
                 Logger.Warning("read {Status} data, but not DataMessage", s);
-                _port.ApplyControlState(TimerKind.T1);
+                _port.StartTimer(TimerKind.T1);
                 return;
             }
             
@@ -493,7 +493,7 @@ namespace SecsSession
                     Logger.Debug("Equipment don't yield");
                     return;
                 }
-                _port.ApplyProtocolState(TimerKind.T2);
+                _port.StopTimer(TimerKind.T2);
 
                 _port.CompareAndSetState(ConnectionState.Connecting, ConnectionState.WaitAck);
                 _port.CompareAndSetState(ConnectionState.WaitAck, ConnectionState.Connecting);

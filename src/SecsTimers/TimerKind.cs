@@ -1,8 +1,8 @@
 namespace SecsTimers
 {
     /// <summary>
-    /// The protocol timers. Primary, Secondary, ReplyTimeout and Expiry are the SECS-I names of
-    /// T1 to T4, and Lifetime is the HSMS link test interval.
+    /// The protocol timers: T1 to T4 of SECS-I, T3 and T5 to T8 of HSMS, and LINKTEST, the HSMS
+    /// link test interval.
     /// </summary>
     internal enum TimerKind
     {
@@ -14,11 +14,6 @@ namespace SecsTimers
         T6 = 6,
         T7 = 7,
         T8 = 8,
-        LINKTEST = 9,
-        Primary = T1,
-        Secondary = T2,
-        ReplyTimeout = T3,
-        Expiry = T4,
-        Lifetime = LINKTEST
+        LINKTEST = 9
     }
 }

@@ -31,11 +31,11 @@ namespace SecsTransactionTimeouts
 
 		private readonly long controlTimeout;
 
-		private readonly long linkTimeout;
+		private readonly long notSelectedTimeout;
 
-		private readonly long sessionTimeout;
+		private readonly long intercharacterTimeout;
 
-		private readonly long lifetimeTimeout;
+		private readonly long linkTestInterval;
 
 		private readonly string namePrefix;
 
@@ -69,7 +69,7 @@ namespace SecsTransactionTimeouts
 					{
 						if (expiredQueue.TryDequeue(out var result))
 						{
-							if (result.rootItem == TimerKind.T3 && result.message != null)
+							if (result.timer == TimerKind.T3 && result.message != null)
 							{
 								Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(8820), result.message.SystemBytes));
 							}
@@ -101,14 +101,14 @@ namespace SecsTransactionTimeouts
 		{
 			try
 			{
-				PendingEntry hs = new PendingEntry();
+				PendingEntry entry = new PendingEntry();
 				// The kind's numeric value is stored here only for logging; lookups are keyed by
 				// the kind itself.
-				hs.SystemBytes = (int)s;
-				hs.Message = null;
-				hs.Timestamp = DateTime.Now;
+				entry.SystemBytes = (int)s;
+				entry.Message = null;
+				entry.Timestamp = DateTime.Now;
 				// The indexer overwrites, so restarting a running timer resets its start time.
-				activeTimers[s] = hs;
+				activeTimers[s] = entry;
 				Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(9026), s));
 			}
 			catch (Exception exception)
@@ -136,16 +136,16 @@ namespace SecsTransactionTimeouts
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public TransactionTimeoutMonitor(long replyTimeout, long controlTimeout, long linkTimeout, long sessionTimeout, long lifetimeTimeout, string namePrefix)
+		public TransactionTimeoutMonitor(long replyTimeout, long controlTimeout, long notSelectedTimeout, long intercharacterTimeout, long linkTestInterval, string namePrefix)
 		{
 			pendingMessages = new ConcurrentDictionary<long, PendingEntry>();
 			activeTimers = new ConcurrentDictionary<TimerKind, PendingEntry>();
 			expiredQueue = new ConcurrentQueue<MessageContext>();
 			this.replyTimeout = replyTimeout;
 			this.controlTimeout = controlTimeout;
-			this.linkTimeout = linkTimeout;
-			this.sessionTimeout = sessionTimeout;
-			this.lifetimeTimeout = lifetimeTimeout;
+			this.notSelectedTimeout = notSelectedTimeout;
+			this.intercharacterTimeout = intercharacterTimeout;
+			this.linkTestInterval = linkTestInterval;
 			this.namePrefix = namePrefix;
 		}
 
@@ -154,30 +154,30 @@ namespace SecsTransactionTimeouts
 		{
 			// Compare-and-swap loop: if another thread changed the handler between the read and
 			// the swap, it retries with the newer value so no subscription is lost.
-			CallbackDelegates.ParameterHandler obj = timedOutHandler;
-			CallbackDelegates.ParameterHandler oldValue1;
+			CallbackDelegates.ParameterHandler current = timedOutHandler;
+			CallbackDelegates.ParameterHandler previous;
 			do
 			{
-				oldValue1 = obj;
-				CallbackDelegates.ParameterHandler value = (CallbackDelegates.ParameterHandler)Delegate.Combine(oldValue1, s);
-				obj = Interlocked.CompareExchange(ref timedOutHandler, value, oldValue1);
+				previous = current;
+				CallbackDelegates.ParameterHandler value = (CallbackDelegates.ParameterHandler)Delegate.Combine(previous, s);
+				current = Interlocked.CompareExchange(ref timedOutHandler, value, previous);
 			}
-			while (obj != oldValue1);
+			while (current != previous);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void RemoveTimedOutHandler(CallbackDelegates.ParameterHandler s)
 		{
-			CallbackDelegates.ParameterHandler obj = timedOutHandler;
-			CallbackDelegates.ParameterHandler oldValue1;
+			CallbackDelegates.ParameterHandler current = timedOutHandler;
+			CallbackDelegates.ParameterHandler previous;
 			do
 			{
-				oldValue1 = obj;
+				previous = current;
 				// Removing a handler that was never added leaves the list unchanged.
-				CallbackDelegates.ParameterHandler value = (CallbackDelegates.ParameterHandler)Delegate.Remove(oldValue1, s);
-				obj = Interlocked.CompareExchange(ref timedOutHandler, value, oldValue1);
+				CallbackDelegates.ParameterHandler value = (CallbackDelegates.ParameterHandler)Delegate.Remove(previous, s);
+				current = Interlocked.CompareExchange(ref timedOutHandler, value, previous);
 			}
-			while (obj != oldValue1);
+			while (current != previous);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -187,24 +187,24 @@ namespace SecsTransactionTimeouts
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void StartLinkTimer()
+		public void StartNotSelectedTimer()
 		{
 			StartTimer(TimerKind.T7);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void StartSessionTimer()
+		public void StartIntercharacterTimer()
 		{
 			StartTimer(TimerKind.T8);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void StartLifetimeTimer()
+		public void StartLinkTestTimer()
 		{
-			// A lifetime timeout of zero or less disables this timer.
-			if (lifetimeTimeout > 0)
+			// A link test interval of zero or less disables this timer.
+			if (linkTestInterval > 0)
 			{
-				StartTimer(TimerKind.Lifetime);
+				StartTimer(TimerKind.LINKTEST);
 			}
 		}
 
@@ -239,21 +239,21 @@ namespace SecsTransactionTimeouts
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void StopLinkTimer()
+		public void StopNotSelectedTimer()
 		{
 			StopTimer(TimerKind.T7);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void StopSessionTimer()
+		public void StopIntercharacterTimer()
 		{
 			StopTimer(TimerKind.T8);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void StopLifetimeTimer()
+		public void StopLinkTestTimer()
 		{
-			StopTimer(TimerKind.Lifetime);
+			StopTimer(TimerKind.LINKTEST);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -309,26 +309,26 @@ namespace SecsTransactionTimeouts
 				for (int i = 0; i < list.Count; i++)
 				{
 					// An entry untracked by another thread since the copy is skipped.
-					if (!pendingMessages.TryGetValue(list[i], out PendingEntry hs))
+					if (!pendingMessages.TryGetValue(list[i], out PendingEntry entry))
 					{
 						continue;
 					}
-					TimeSpan timeSpan = DateTime.Now - hs.Timestamp;
+					TimeSpan timeSpan = DateTime.Now - entry.Timestamp;
 					// Elapsed time is turned into seconds because the timeouts are in seconds. For
 					// example, 45,300 ms gives 45.3, which passes a reply timeout of 45; exactly
 					// 45.0 does not, since the test is strictly greater.
-					double num = timeSpan.TotalMilliseconds / 1000.0;
-					if (num > (double)replyTimeout)
+					double elapsedSeconds = timeSpan.TotalMilliseconds / 1000.0;
+					if (elapsedSeconds > replyTimeout)
 					{
-						Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(9640), num, hs.SystemBytes));
-						Logger.Information(string.Format(ResourceDecryptor.GetResourceString(9714), hs.SystemBytes));
+						Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(9640), elapsedSeconds, entry.SystemBytes));
+						Logger.Information(string.Format(ResourceDecryptor.GetResourceString(9714), entry.SystemBytes));
 						if (!pendingMessages.TryRemove(list[i], out var _))
 						{
-							Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(9774), num, hs.SystemBytes));
+							Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(9774), elapsedSeconds, entry.SystemBytes));
 						}
 						// Reply timeouts are always reported as T3 and carry the message, while
 						// protocol timer expiries carry a null message.
-						MessageContext item = new MessageContext { rootItem = TimerKind.T3, message = hs.Message };
+						MessageContext item = new MessageContext { timer = TimerKind.T3, message = entry.Message };
 						expiredQueue.Enqueue(item);
 					}
 				}
@@ -354,18 +354,18 @@ namespace SecsTransactionTimeouts
 					DateTime now = DateTime.Now;
 					TimerKind kind = list[i];
 					// Likewise a timer stopped since the copy.
-					if (!activeTimers.TryGetValue(kind, out PendingEntry hs))
+					if (!activeTimers.TryGetValue(kind, out PendingEntry entry))
 					{
 						continue;
 					}
-					TimeSpan timeSpan = now - hs.Timestamp;
-					double num = timeSpan.TotalMilliseconds / 1000.0;
-					if ((kind == TimerKind.T6 && num > (double)controlTimeout) || (kind == TimerKind.T7 && num > (double)linkTimeout) || (kind == TimerKind.T8 && num > (double)sessionTimeout) || (kind == TimerKind.Lifetime && num > (double)lifetimeTimeout))
+					TimeSpan timeSpan = now - entry.Timestamp;
+					double elapsedSeconds = timeSpan.TotalMilliseconds / 1000.0;
+					if ((kind == TimerKind.T6 && elapsedSeconds > controlTimeout) || (kind == TimerKind.T7 && elapsedSeconds > notSelectedTimeout) || (kind == TimerKind.T8 && elapsedSeconds > intercharacterTimeout) || (kind == TimerKind.LINKTEST && elapsedSeconds > linkTestInterval))
 					{
-						Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(9912), num, kind));
+						Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(9912), elapsedSeconds, kind));
 						if (!activeTimers.TryRemove(kind, out var _))
 						{
-							Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(9992), num, kind));
+							Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(9992), elapsedSeconds, kind));
 						}
 						// Once stopping, this timer is already removed but not queued, and later
 						// timers in this pass are left for no further pass.
@@ -373,12 +373,12 @@ namespace SecsTransactionTimeouts
 						{
 							break;
 						}
-						MessageContext item = new MessageContext { rootItem = kind, message = null };
+						MessageContext item = new MessageContext { timer = kind, message = null };
 						expiredQueue.Enqueue(item);
 					}
-					else if (kind != TimerKind.T6 && kind != TimerKind.T7 && kind != TimerKind.T8 && kind != TimerKind.Lifetime)
+					else if (kind != TimerKind.T6 && kind != TimerKind.T7 && kind != TimerKind.T8 && kind != TimerKind.LINKTEST)
 					{
-						Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(10106), kind, num));
+						Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(10106), kind, elapsedSeconds));
 					}
 				}
 			}

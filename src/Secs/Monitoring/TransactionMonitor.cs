@@ -25,10 +25,10 @@ namespace Secs.Monitoring
             public DateTime Timestamp;
         }
 
-        private double primaryTimeoutSeconds;
-        private double secondaryTimeoutSeconds;
-        private long expiryTimeoutSeconds;
-        private long auxiliaryTimeoutSeconds;
+        private double t1TimeoutSeconds;
+        private double t2TimeoutSeconds;
+        private long t3TimeoutSeconds;
+        private long t4TimeoutSeconds;
         private string name;
         private bool enabled;
         private object syncRoot;
@@ -71,16 +71,16 @@ namespace Secs.Monitoring
             while ((object)current != previous);
         }
 
-        public TransactionMonitor(double primaryTimeout, double secondaryTimeout, long expiryTimeout, long auxiliaryTimeout, string name)
+        public TransactionMonitor(double t1Timeout, double t2Timeout, long t3Timeout, long t4Timeout, string name)
         {
             syncRoot = new object();
             eventQueue = new Queue<MessageContext>();
             pendingMessages = new Dictionary<long, PendingMessage>();
             activeTimers = new Dictionary<TimerKind, PendingMessage>();
-            primaryTimeoutSeconds = primaryTimeout;
-            secondaryTimeoutSeconds = secondaryTimeout;
-            expiryTimeoutSeconds = expiryTimeout;
-            auxiliaryTimeoutSeconds = auxiliaryTimeout;
+            t1TimeoutSeconds = t1Timeout;
+            t2TimeoutSeconds = t2Timeout;
+            t3TimeoutSeconds = t3Timeout;
+            t4TimeoutSeconds = t4Timeout;
             enabled = true;
             this.name = name;
         }
@@ -113,7 +113,7 @@ namespace Secs.Monitoring
                             MessageContext context = eventQueue.Dequeue();
                             // Only reply expiries carry a message. Timer expiries enqueue a null
                             // message, so handlers must check for it.
-                            if (context.rootItem == TimerKind.ReplyTimeout && context.message != null)
+                            if (context.timer == TimerKind.T3 && context.message != null)
                             {
                                 Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(15476), context.message.SystemBytes));
                             }
@@ -148,18 +148,18 @@ namespace Secs.Monitoring
                     PendingMessage entry = pendingMessages[list[i]];
                     TimeSpan timeSpan = DateTime.Now - entry.Timestamp;
                     double elapsedSeconds = timeSpan.TotalMilliseconds / 1000.0;
-                    // Pending replies use the expiry limit, not the primary or secondary one. With
+                    // Pending replies use the T3 limit, not the T1 or T2 one. With
                     // a limit of 10 s, an entry tracked 10.05 s ago expires, while one tracked
                     // exactly 10 s ago waits for the next pass.
-                    if (elapsedSeconds > expiryTimeoutSeconds)
+                    if (elapsedSeconds > t3TimeoutSeconds)
                     {
                         Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(15610), elapsedSeconds, entry.SystemBytes));
                         Logger.Warning(string.Format(ResourceDecryptor.GetResourceString(15686), elapsedSeconds, entry.SystemBytes));
                         // The entry is removed before its event is queued, so each SystemBytes
-                        // value reports at most one ReplyTimeout per tracking.
+                        // value reports at most one T3 expiry per tracking.
                         pendingMessages.Remove(list[i]);
                         MessageContext context = new MessageContext();
-                        context.rootItem = TimerKind.ReplyTimeout;
+                        context.timer = TimerKind.T3;
                         context.message = entry.Message;
                         eventQueue.Enqueue(context);
                     }
@@ -189,19 +189,19 @@ namespace Secs.Monitoring
                     PendingMessage entry = activeTimers[kind];
                     TimeSpan timeSpan = now - entry.Timestamp;
                     double elapsedSeconds = timeSpan.TotalMilliseconds / 1000.0;
-                    // Only Primary, Secondary and Expiry can expire. Any other kind stays in
-                    // activeTimers and is only logged on every pass.
-                    if ((kind == TimerKind.Primary && elapsedSeconds > primaryTimeoutSeconds) || (kind == TimerKind.Secondary && elapsedSeconds > secondaryTimeoutSeconds) || (kind == TimerKind.Expiry && elapsedSeconds > expiryTimeoutSeconds))
+                    // Only T1, T2 and T4 can expire, T4 against the T3 limit. Any other kind stays
+                    // in activeTimers and is only logged on every pass.
+                    if ((kind == TimerKind.T1 && elapsedSeconds > t1TimeoutSeconds) || (kind == TimerKind.T2 && elapsedSeconds > t2TimeoutSeconds) || (kind == TimerKind.T4 && elapsedSeconds > t3TimeoutSeconds))
                     {
                         Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(15730), elapsedSeconds, kind));
                         // A timer fires once. It must be started again to report another timeout.
                         activeTimers.Remove(kind);
                         MessageContext context = new MessageContext();
-                        context.rootItem = kind;
+                        context.timer = kind;
                         context.message = null;
                         eventQueue.Enqueue(context);
                     }
-                    else if (kind != TimerKind.Primary && kind != TimerKind.Secondary && kind != TimerKind.Expiry)
+                    else if (kind != TimerKind.T1 && kind != TimerKind.T2 && kind != TimerKind.T4)
                     {
                         Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(10106), kind, elapsedSeconds));
                     }
@@ -229,8 +229,8 @@ namespace Secs.Monitoring
                     // its clock from now.
                     activeTimers[kind] = value;
                 }
-                // Primary starts and stops are not logged; the other kinds are.
-                if (kind != TimerKind.Primary)
+                // T1 starts and stops are not logged; the other kinds are.
+                if (kind != TimerKind.T1)
                 {
                     Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(15812), kind));
                 }
@@ -253,7 +253,7 @@ namespace Secs.Monitoring
                         activeTimers.Remove(kind);
                     }
                 }
-                if (kind != TimerKind.Primary)
+                if (kind != TimerKind.T1)
                 {
                     Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(15894), kind));
                 }
@@ -264,19 +264,19 @@ namespace Secs.Monitoring
             }
         }
 
-        public void StartPrimaryTimer()
+        public void StartT1Timer()
         {
-            StartTimer(TimerKind.Primary);
+            StartTimer(TimerKind.T1);
         }
 
-        public void StartSecondaryTimer()
+        public void StartT2Timer()
         {
-            StartTimer(TimerKind.Secondary);
+            StartTimer(TimerKind.T2);
         }
 
-        public void StartExpiryTimer()
+        public void StartT4Timer()
         {
-            StartTimer(TimerKind.Expiry);
+            StartTimer(TimerKind.T4);
         }
 
         public void TrackPendingMessage(SECSMessage message)
@@ -294,7 +294,7 @@ namespace Secs.Monitoring
                     value.Message = message;
                     value.Timestamp = DateTime.Now;
                     // A second message with the same SystemBytes replaces the first and restarts
-                    // the expiry clock, so only the later one can time out.
+                    // the T3 clock, so only the later one can time out.
                     pendingMessages[value.SystemBytes] = value;
                 }
                 Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(15972), message.SystemBytes));
@@ -305,19 +305,19 @@ namespace Secs.Monitoring
             }
         }
 
-        public void StopPrimaryTimer()
+        public void StopT1Timer()
         {
-            StopTimer(TimerKind.Primary);
+            StopTimer(TimerKind.T1);
         }
 
-        public void StopSecondaryTimer()
+        public void StopT2Timer()
         {
-            StopTimer(TimerKind.Secondary);
+            StopTimer(TimerKind.T2);
         }
 
-        public void StopExpiryTimer()
+        public void StopT4Timer()
         {
-            StopTimer(TimerKind.Expiry);
+            StopTimer(TimerKind.T4);
         }
 
         public void UntrackPendingMessage(SECSMessage message)
