@@ -277,7 +277,7 @@ namespace SecsSerialDriver
         /// </summary>
         internal void SendEnq()
         {
-            byte[] enq = new byte[1] { 0x05 };
+            byte[] enq = new byte[1] { (byte)ControlCode.ENQ };
             m_port.Write(enq, 0, 1);
             m_logger.Information(ResourceDecryptor.GetResourceString(11966));
 
@@ -286,7 +286,7 @@ namespace SecsSerialDriver
 
         internal void SendEot()
         {
-            byte[] eot = new byte[1] { 0x04 };
+            byte[] eot = new byte[1] { (byte)ControlCode.EOT };
             m_port.Write(eot, 0, 1);
             m_logger.Information(ResourceDecryptor.GetResourceString(12000));
             StartTimer(TimerKind.T2);
@@ -297,7 +297,7 @@ namespace SecsSerialDriver
         /// </summary>
         internal void SendAck()
         {
-            byte[] ack = new byte[1] { 0x06 };
+            byte[] ack = new byte[1] { (byte)ControlCode.ACK };
             m_port.Write(ack, 0, 1);
             m_logger.Information(ResourceDecryptor.GetResourceString(12034));
         }
@@ -356,7 +356,7 @@ namespace SecsSerialDriver
 
         internal void SendNak()
         {
-            byte[] nak = new byte[1] { 0x15 };
+            byte[] nak = new byte[1] { (byte)ControlCode.NAK };
             m_port.Write(nak, 0, 1);
             m_logger.Information(ResourceDecryptor.GetResourceString(12238));
         }
@@ -433,8 +433,7 @@ namespace SecsSerialDriver
                     }
                     SendEnq();
                     m_logger.Debug(ResourceDecryptor.GetResourceString(12620));
-                    int tem = m_sender.GetRetryCount();
-                    m_sender.SetRetryCount(tem - 1);
+                    m_sender.SetRetryCount(m_sender.GetRetryCount() - 1);
                 }
                 else
                 {

@@ -137,18 +137,17 @@ namespace SecsSession
         /// 处理接收到的单个字节
         /// </summary>
         /// <param name="s">接收到的字节</param>
-        internal void ContextSwitcher(byte s)
+        internal void HandleByte(byte s)
         {
             // Outside Receiving, a control code is handled as handshake. Inside Receiving, every
             // byte goes to readData, because length, header, text and checksum bytes can take the
             // same values as ENQ, EOT, ACK or NAK.
             if (_port.GetConnectionState() != ConnectionState.Receiving)
             {
-                byte s1 = s;
-                if (s1 == (byte)ControlCode.EOT || s1 == (byte)ControlCode.ENQ || 
-                    s1 == (byte)ControlCode.ACK || s1 == (byte)ControlCode.NAK)
+                if (s == (byte)ControlCode.EOT || s == (byte)ControlCode.ENQ || 
+                    s == (byte)ControlCode.ACK || s == (byte)ControlCode.NAK)
                 {
-                    this.details((ControlCode)s);
+                    this.HandleControlCode((ControlCode)s);
                     return;
                 }
             }
@@ -163,7 +162,7 @@ namespace SecsSession
         /// 处理和分发接收到的控制字符
         /// </summary>
         /// <param name="s">接收到的控制字符</param>
-        private void details(ControlCode s)
+        private void HandleControlCode(ControlCode s)
         {
             Logger.Warning("control signal : {Signal}[0x{HexValue:X2}] is {State}", 
                 s, (int)s,
@@ -274,15 +273,15 @@ namespace SecsSession
                     }
                     else
                     {
-                        bool b = true;
+                        bool isPrimary = true;
                         // The flag is true for an odd function number and false for an even one.
                         if (_sender.GetCurrentMessage().Function % 2 == 0)
                         {
-                            b = false;
+                            isPrimary = false;
                         }
                         _port.CompareAndSetState(ConnectionState.WaitAck, ConnectionState.Idle);
                         
-                        _dispatcher.EnqueueSent(b, _sender.GetCurrentMessage());
+                        _dispatcher.EnqueueSent(isPrimary, _sender.GetCurrentMessage());
                         _sender.SetCurrentMessage(null);
                     }
                 }
@@ -295,8 +294,7 @@ namespace SecsSession
                     {
                         _port.CompareAndSetState(ConnectionState.WaitAck, ConnectionState.Connecting);
                         _port.SendEnq();
-                        int size2 = _sender.GetRetryCount();
-                        _sender.SetRetryCount(size2 - 1);
+                        _sender.SetRetryCount(_sender.GetRetryCount() - 1);
                         Logger.Debug("got NAK, send data again...");
                     }
                     else
@@ -352,8 +350,8 @@ namespace SecsSession
                     byte[] bMessageHeader = new byte[10];
                     Array.Copy(data, 1, bMessageHeader, 0, 10);
 
-                    byte[] bytess2 = new byte[2];
-                    Array.Copy(data, (data.Length - 2), bytess2, 0, 2);
+                    byte[] checksumBytes = new byte[2];
+                    Array.Copy(data, (data.Length - 2), checksumBytes, 0, 2);
 
                     // The text length is the total minus the length byte, the 10 header bytes and
                     // the 2 checksum bytes. For example, 15 bytes leave 2 bytes of text, and a
@@ -363,26 +361,26 @@ namespace SecsSession
                     Logger.Information("got a MSG: [{Header}], text: [{Text}], Message checksum [{Checksum}]",
                         SecsFormatter.FormatBinary(bMessageHeader),
                         SecsFormatter.FormatBinary(bMessageTxt),
-                        SecsFormatter.FormatBinary(bytess2));
+                        SecsFormatter.FormatBinary(checksumBytes));
 
                     #region check available
                     // compute checksum
-                    int a = bytess2[0] << 8 | bytess2[1];  // checksum from the message
+                    int receivedChecksum = checksumBytes[0] << 8 | checksumBytes[1];
 
-                    int a2 = bMessageHeader[4] & 0x80; // remember end bit(if last block, 1)
+                    int endBit = bMessageHeader[4] & 0x80; // remember end bit(if last block, 1)
 
-                    int b = 0; //sum
+                    int sum = 0;
                     // The sum runs over header and text only, skipping the length byte at index 0
                     // and the two checksum bytes at the end. Even at the maximum of 254 bytes of
                     // 255 each it reaches 64770, which fits in 16 bits, so the untruncated int can
                     // be compared directly with the big-endian checksum.
                     for (int i = 1; i < this._mBUFF.Count - 2; i++)
                     {
-                        b += _mBUFF[i];
+                        sum += _mBUFF[i];
                     }
 
                     // discard text if check sum error
-                    if (a != b)
+                    if (receivedChecksum != sum)
                     {
                         // The receive buffer is not cleared here. Each block still starts with an
                         // empty buffer, because both paths into Receiving call ClearReceiveBuffer.
@@ -402,21 +400,19 @@ namespace SecsSession
                         _port.StopTimer(TimerKind.T4);
                     }
                     // The state returns to Idle before ACK goes out, so the sender's ENQ for its
-                    // next block passes the Idle check in details.
+                    // next block passes the Idle check in HandleControlCode.
                     _port.CompareAndSetState(_port.GetConnectionState(), ConnectionState.Idle);
                     _port.SendAck();
 
-                    DataBuffer _s1Chunk;
-
                     // A clear end bit means more blocks follow. The block is held, and only its
                     // DataItem text is used later when the message is joined.
-                    if (a2 == 0) //0 means more blocks follow, 80 means last block
+                    if (endBit == 0) //0 means more blocks follow, 80 means last block
                     {
-                        _s1Chunk = new DataBuffer();
-                        _s1Chunk.SetHeader(bMessageHeader);
-                        _s1Chunk.DataItem = bMessageTxt;
-                        _s1Chunk.SetChecksum(bytess2);
-                        _blocks.Add(_s1Chunk);
+                        DataBuffer block = new DataBuffer();
+                        block.SetHeader(bMessageHeader);
+                        block.DataItem = bMessageTxt;
+                        block.SetChecksum(checksumBytes);
+                        _blocks.Add(block);
                         Logger.Debug("put block to chunklist, header first");
                         _port.StartTimer(TimerKind.T4);
                         return;
@@ -429,7 +425,6 @@ namespace SecsSession
                     if (_blocks.Count == 0)
                     {
                         Logger.Debug("message reassemble not required");
-                        new SecsDecoder();
                         m = SecsDecoder.DecodeHeader(bMessageHeader);
                         item = SecsDecoder.DecodeItem(bMessageTxt);
                         // A header-only message, whose text is empty, can decode to no item. In
@@ -442,7 +437,6 @@ namespace SecsSession
 
                     // reassembling over chunks
                     Logger.Debug("reassemble message over chunk");
-                    new SecsDecoder();
                     // The header of the last block decodes the message. The text of every block is
                     // joined in the order it arrived.
                     m = SecsDecoder.DecodeHeader(bMessageHeader);
@@ -524,7 +518,7 @@ namespace SecsSession
                     // A single byte is read per call, so every byte passes through the handshake
                     // state check.
                     byte b = _reader.ReadByte();
-                    ContextSwitcher(b);
+                    HandleByte(b);
                 }
                 catch (EndOfStreamException)
                 {
