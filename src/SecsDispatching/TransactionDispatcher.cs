@@ -31,32 +31,32 @@ namespace SecsDispatching
 
 		public void AddEventOccurred(SecsSerialConnection.SecsEventHandler handler)
 		{
-			SecsSerialConnection.SecsEventHandler timeOuteTimer2 = _eventOccurred;
-			SecsSerialConnection.SecsEventHandler timeOuteTimer;
+			SecsSerialConnection.SecsEventHandler current = _eventOccurred;
+			SecsSerialConnection.SecsEventHandler previous;
 			do
 			{
-				timeOuteTimer = timeOuteTimer2;
-				SecsSerialConnection.SecsEventHandler value = (SecsSerialConnection.SecsEventHandler)System.Delegate.Combine(timeOuteTimer, handler);
+				previous = current;
+				SecsSerialConnection.SecsEventHandler value = (SecsSerialConnection.SecsEventHandler)System.Delegate.Combine(previous, handler);
 				// Lock-free add. If another thread swapped the delegate between the read and this
 				// exchange, the loop retries with the new value, so no handler is lost.
-				timeOuteTimer2 = System.Threading.Interlocked.CompareExchange(ref _eventOccurred, value, timeOuteTimer);
+				current = System.Threading.Interlocked.CompareExchange(ref _eventOccurred, value, previous);
 			}
-			while ((object)timeOuteTimer2 != timeOuteTimer);
+			while ((object)current != previous);
 		}
 
 		public void RemoveEventOccurred(SecsSerialConnection.SecsEventHandler handler)
 		{
-			SecsSerialConnection.SecsEventHandler timeOuteTimer2 = _eventOccurred;
-			SecsSerialConnection.SecsEventHandler timeOuteTimer;
+			SecsSerialConnection.SecsEventHandler current = _eventOccurred;
+			SecsSerialConnection.SecsEventHandler previous;
 			do
 			{
-				timeOuteTimer = timeOuteTimer2;
+				previous = current;
 				// Removing a handler that is not subscribed leaves the list unchanged. Removing
 				// the last one sets the field to null.
-				SecsSerialConnection.SecsEventHandler value = (SecsSerialConnection.SecsEventHandler)System.Delegate.Remove(timeOuteTimer, handler);
-				timeOuteTimer2 = System.Threading.Interlocked.CompareExchange(ref _eventOccurred, value, timeOuteTimer);
+				SecsSerialConnection.SecsEventHandler value = (SecsSerialConnection.SecsEventHandler)System.Delegate.Remove(previous, handler);
+				current = System.Threading.Interlocked.CompareExchange(ref _eventOccurred, value, previous);
 			}
-			while ((object)timeOuteTimer2 != timeOuteTimer);
+			while ((object)current != previous);
 		}
 
 		internal TransactionDispatcher(string name, SecsSerialConnection connection)
