@@ -124,7 +124,7 @@ namespace SecsSerialDriver
         {
             // After a failed Start there is no receiver, and no port when it could not be built.
             m_receiver?.Stop();
-            m_monitor.RemoveMessageReceived(new TransactionMonitor.MessageReceivedHandler(OnTimerExpired));
+            m_monitor.RemoveTimedOutHandler(new TransactionMonitor.TimedOutHandler(OnTimerExpired));
             m_dispatcher.RemoveEventOccurred(new SecsEventHandler(RaiseEvent));
 
             m_sender.Stop();
@@ -140,7 +140,7 @@ namespace SecsSerialDriver
         internal void Start()
         {
             m_monitor = new TransactionMonitor(GetParameters().T1, GetParameters().T2, GetParameters().T3, GetParameters().T4, GetParameters().SerialPort);
-            m_monitor.AddMessageReceived(new TransactionMonitor.MessageReceivedHandler(OnTimerExpired));
+            m_monitor.AddTimedOutHandler(new TransactionMonitor.TimedOutHandler(OnTimerExpired));
             m_monitor.SetLogger(GetLogger());
 
             m_dispatcher = new TransactionDispatcher(GetParameters().SerialPort, this);

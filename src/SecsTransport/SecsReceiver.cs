@@ -96,11 +96,11 @@ namespace SecsTransport
         /// <summary>
         /// Initializes a new instance of the class
         /// </summary>
-        public SecsReceiver(NetworkStream s, TransactionTimeoutMonitor t, string ai)
+        public SecsReceiver(NetworkStream s, TransactionTimeoutMonitor t, string name)
         {
             timeoutMonitor = t;
             stream = s;
-            logName = ai;
+            logName = name;
         }
 
         /// <summary>

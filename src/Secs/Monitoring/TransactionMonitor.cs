@@ -12,11 +12,11 @@ namespace Secs.Monitoring
 {
     /// <summary>
     /// Background task that polls every 100 ms for expired replies and timers and hands each expiry
-    /// to the MessageReceived handlers on this task's thread.
+    /// to the TimedOut handlers on this task's thread.
     /// </summary>
     internal class TransactionMonitor : BackgroundTaskBase
     {
-        public delegate void MessageReceivedHandler(MessageContext mPara);
+        public delegate void TimedOutHandler(MessageContext mPara);
 
         private struct PendingMessage
         {
@@ -35,38 +35,38 @@ namespace Secs.Monitoring
         private Queue<MessageContext> eventQueue;
         private Dictionary<long, PendingMessage> pendingMessages;
         private Dictionary<TimerKind, PendingMessage> activeTimers;
-        private MessageReceivedHandler messageReceived;
+        private TimedOutHandler timedOutHandler;
 
         /// <summary>
         /// Lock-free subscribe: if another thread swaps the delegate between the read and the
         /// exchange, the loop retries with the newer value so neither subscription is lost.
         /// </summary>
-        public void AddMessageReceived(MessageReceivedHandler handler)
+        public void AddTimedOutHandler(TimedOutHandler handler)
         {
-            MessageReceivedHandler current = messageReceived;
-            MessageReceivedHandler previous;
+            TimedOutHandler current = timedOutHandler;
+            TimedOutHandler previous;
             do
             {
                 previous = current;
-                MessageReceivedHandler combined = (MessageReceivedHandler)Delegate.Combine(previous, handler);
-                current = Interlocked.CompareExchange(ref messageReceived, combined, previous);
+                TimedOutHandler combined = (TimedOutHandler)Delegate.Combine(previous, handler);
+                current = Interlocked.CompareExchange(ref timedOutHandler, combined, previous);
             }
             while ((object)current != previous);
         }
 
         /// <summary>
-        /// Lock-free unsubscribe, retried the same way as AddMessageReceived so a concurrent add or
+        /// Lock-free unsubscribe, retried the same way as AddTimedOutHandler so a concurrent add or
         /// remove is not overwritten.
         /// </summary>
-        public void RemoveMessageReceived(MessageReceivedHandler handler)
+        public void RemoveTimedOutHandler(TimedOutHandler handler)
         {
-            MessageReceivedHandler current = messageReceived;
-            MessageReceivedHandler previous;
+            TimedOutHandler current = timedOutHandler;
+            TimedOutHandler previous;
             do
             {
                 previous = current;
-                MessageReceivedHandler remaining = (MessageReceivedHandler)Delegate.Remove(previous, handler);
-                current = Interlocked.CompareExchange(ref messageReceived, remaining, previous);
+                TimedOutHandler remaining = (TimedOutHandler)Delegate.Remove(previous, handler);
+                current = Interlocked.CompareExchange(ref timedOutHandler, remaining, previous);
             }
             while ((object)current != previous);
         }
@@ -117,7 +117,7 @@ namespace Secs.Monitoring
                             {
                                 Logger.Debug(string.Format(ResourceDecryptor.GetResourceString(15476), context.message.SystemBytes));
                             }
-                            messageReceived?.Invoke(context);
+                            timedOutHandler?.Invoke(context);
                         }
                     }
                 }
