@@ -674,7 +674,7 @@ namespace SecsHsmsClient
 			if (message.IsGenSysBytes)
 			{
 				// Without IsGenSysBytes, the caller's system bytes are kept as set.
-				message.SystemBytes = this.idGenerator.NextSessionId();
+				message.SystemBytes = this.idGenerator.NextSystemBytes();
 			}
 			// The message is registered before it is queued so that a fast reply already finds its
 			// primary.

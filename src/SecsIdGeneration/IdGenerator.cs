@@ -4,27 +4,27 @@ using System.Net.Sockets;
 namespace SecsIdGeneration
 {
     /// <summary>
-    /// Separate locks let session and transaction IDs be drawn at the same time without blocking
-    /// each other.
+    /// Separate locks let system bytes and transaction IDs be drawn at the same time without
+    /// blocking each other.
     /// </summary>
     class IdGenerator
     {
-        object sessionLock;
+        object systemBytesLock;
         object transactionLock;
-        long sessionId;
+        long systemBytes;
         long transactionId;
         // System Byte는 Request 메시지의 값을 1에서부터 순차적으로 Increment 합니다.
-        public long NextSessionId()
+        public long NextSystemBytes()
         {
-            lock (sessionLock)
+            lock (systemBytesLock)
             {
                 // Wraps to 1 so IDs stay in the unsigned 32-bit range and 0 is never issued.
-                if (sessionId >= 4294967295)
+                if (systemBytes >= 4294967295)
                 {
-                    sessionId = 2;
+                    systemBytes = 2;
                     return 1;
                 }
-                return sessionId++;
+                return systemBytes++;
             }
         }
 
@@ -44,9 +44,9 @@ namespace SecsIdGeneration
 
         public IdGenerator()
         {
-            sessionLock = new object();
+            systemBytesLock = new object();
             transactionLock = new object();
-            sessionId = 1;
+            systemBytes = 1;
             transactionId = 0x7F000000;
         }
     }

@@ -508,7 +508,7 @@ namespace SecsSerialDriver
             msg.SetDeviceId(GetParameters().DeviceID);
             if (msg.SystemBytes <= 0)
             {
-                msg.SystemBytes = m_idGenerator.NextSessionId();
+                msg.SystemBytes = m_idGenerator.NextSystemBytes();
             }
             if (msg.WBit)
             {
