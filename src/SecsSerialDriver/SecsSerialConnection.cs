@@ -29,16 +29,16 @@ namespace SecsSerialDriver
            string errmsg);
 
         //声明所使用的事件和回调...
-        private event SecsEventHandler MessageRcvdEvt;
+        private event SecsEventHandler EventRaised;
 
         internal void AddEventHandler(SecsEventHandler handler)
         {
-            MessageRcvdEvt += handler;
+            EventRaised += handler;
         }
 
         internal void RemoveEventHandler(SecsEventHandler handler)
         {
-            MessageRcvdEvt -= handler;
+            EventRaised -= handler;
         }
 
         #region protective variable
@@ -207,9 +207,9 @@ namespace SecsSerialDriver
            , string errmsg)
 
         {
-            if (MessageRcvdEvt != null)
+            if (EventRaised != null)
             {
-                this.MessageRcvdEvt(eventtype, trans, err, errmsg);
+                this.EventRaised(eventtype, trans, err, errmsg);
             }
         }
 
