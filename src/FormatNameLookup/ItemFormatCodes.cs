@@ -1,6 +1,7 @@
 using System.IO.Ports;
 using Serilog;
 using ResourceCrypto;
+using Ralvelix.RenraTec;
 
 namespace FormatNameLookup
 {
@@ -22,37 +23,37 @@ namespace FormatNameLookup
         {
             switch (s)
             {
-                case 16:
+                case (int)eSECS_FORMAT.ASCII:
                     return ResourceDecryptor.GetResourceString(4974);
-                case 0:
+                case (int)eSECS_FORMAT.LIST:
                     return ResourceDecryptor.GetResourceString(4980);
-                case 8:
+                case (int)eSECS_FORMAT.BINARY:
                     return ResourceDecryptor.GetResourceString(4986);
-                case 9:
+                case (int)eSECS_FORMAT.BOOLEAN:
                     return ResourceDecryptor.GetResourceString(4992);
-                case 18:
+                case (int)eSECS_FORMAT.CHAR2:
                     return ResourceDecryptor.GetResourceString(5010);
-                case 36:
+                case (int)eSECS_FORMAT.F4:
                     return ResourceDecryptor.GetResourceString(4652);
-                case 32:
+                case (int)eSECS_FORMAT.F8:
                     return ResourceDecryptor.GetResourceString(4684);
-                case 25:
+                case (int)eSECS_FORMAT.I1:
                     return ResourceDecryptor.GetResourceString(5024);
-                case 26:
+                case (int)eSECS_FORMAT.I2:
                     return ResourceDecryptor.GetResourceString(5032);
-                case 28:
+                case (int)eSECS_FORMAT.I4:
                     return ResourceDecryptor.GetResourceString(5040);
-                case 24:
+                case (int)eSECS_FORMAT.I8:
                     return ResourceDecryptor.GetResourceString(5048);
-                case 41:
+                case (int)eSECS_FORMAT.U1:
                     return ResourceDecryptor.GetResourceString(5056);
-                case 42:
+                case (int)eSECS_FORMAT.U2:
                     return ResourceDecryptor.GetResourceString(5064);
-                case 44:
+                case (int)eSECS_FORMAT.U4:
                     return ResourceDecryptor.GetResourceString(5072);
-                case 40:
+                case (int)eSECS_FORMAT.U8:
                     return ResourceDecryptor.GetResourceString(5080);
-                case 17:
+                case (int)eSECS_FORMAT.JIS8:
                     return ResourceDecryptor.GetResourceString(5088);
                 default:
                     return ResourceDecryptor.GetResourceString(5100);
